@@ -1,0 +1,105 @@
+using Common.Utils;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.WindowsAzure.Storage.Queue;
+using Microsoft.WindowsAzure.Storage.Table;
+using System.Threading.Tasks;
+
+namespace Common.Storage
+{
+    /// <summary>
+    /// ConnectionString must be set before any call; every method parses it anew.
+    /// </summary>
+    public static class CloudStorage
+    {
+        public static string ConnectionString { get; set; }
+
+        public static CloudTable GetCloudTable(string tableName)
+        {
+            tableName.ArgumentNotNullOrEmpty(nameof(tableName));
+            var table = GetTableReference(tableName);
+            // The create call is not awaited, so the table may not exist yet when first used, and
+            // failures are unobserved.
+            table.CreateIfNotExistsAsync();
+            return table;
+        }
+
+        public static CloudTable CreateCloudTable(string tableName)
+        {
+            var table = GetTableReference(tableName);
+            table.CreateIfNotExistsAsync();
+            return table;
+        }
+
+        public static CloudTable DeleteTable(string tableName, bool ifExistcheck=false)
+        {
+            var table = GetTableReference(tableName);
+            table.DeleteIfExistsAsync();
+            return table;
+        }
+
+        public static CloudTable GetTableReference(string tableName)
+        {
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(ConnectionString);
+            CloudTableClient tableClient = storageAccount.CreateCloudTableClient();
+            return tableClient.GetTableReference(tableName);
+        }
+
+        public async static Task<CloudBlobContainer> GetCloudBlob(string containerName)
+        {
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(ConnectionString);
+            CloudBlobClient cloudBlobClient = storageAccount.CreateCloudBlobClient();
+
+            //Blob containers names must be in lowercase. Container names are case-sensitive and must be treated as such.
+            var cloudTable = cloudBlobClient.GetContainerReference(containerName.ToLowerInvariant());
+            await cloudTable.CreateIfNotExistsAsync();
+
+            return cloudTable;
+        }
+
+        public static void Upload(this CloudBlobContainer blobContainer, string filePath, string fileContent)
+        {
+            var blob = blobContainer.GetBlockBlobReference(filePath);            
+            // Fire-and-forget upload: the method returns before the upload finishes, and errors
+            // are lost.
+            blob.UploadTextAsync(fileContent);
+        }
+
+        public static Task<string> Download(this CloudBlobContainer blobContainer, string filePath)
+        {
+            var blob = blobContainer.GetBlockBlobReference(filePath);
+            return blob.DownloadTextAsync();
+        }
+
+        public static CloudQueue GetCloudQueue(string queueName)
+        {
+            var table = GetQueueReference(queueName);
+            table.CreateIfNotExistsAsync();
+            return table;
+        }
+        
+        /// <summary>
+        /// Despite the name, this deletes a whole container named blobName, after first creating it
+        /// if it was missing.
+        /// </summary>
+        public async static Task DeleteBlob(string blobName)
+        {
+            var blob = await GetCloudBlob(blobName);
+            await blob.DeleteAsync();
+        }
+
+        public static void DeleteQueue(string queueName)
+        {
+            var queue = GetQueueReference(queueName);
+            queue.DeleteIfExistsAsync();
+        }
+
+        static CloudQueue GetQueueReference(string queueName)
+        {
+            CloudStorageAccount storageAccount = CloudStorageAccount.Parse(ConnectionString);
+            CloudQueueClient queueClient = storageAccount.CreateCloudQueueClient();
+            // Queue names must be lowercase too, so they are lowercased here as well.
+            return queueClient.GetQueueReference(queueName.ToLowerInvariant());
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using Amazon;
+using Amazon.Runtime;
+using Amazon.SimpleEmail;
+using Amazon.SimpleEmail.Model;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Common.utils
+{
+    /// <summary>
+    /// Sends through Amazon SES in the us-east-1 region with the given key pair.
+    /// </summary>
+    public class MailService
+    {
+        /// <summary>
+        /// Returns false on any failure, including bad credentials, an unverified sender or
+        /// throttling, and the cause is dropped. A null bcc sends to no blind copies.
+        /// </summary>
+        public static async Task<bool> SendMail(string from,string to,string subject, string body,List<string> bcc, string accessKey, string secretKey, bool isBodyHtml = false)
+        {
+            var sendRequest = new SendEmailRequest();
+            var destination = new Destination() { };
+            var content = new Content { Data = subject };
+            var content2 = new Content(body);
+            content2.Charset = "UTF-8";
+
+            var sesBody = new Body();
+            if (isBodyHtml)
+                sesBody.Html = content2;
+            else
+                sesBody.Text = content2;
+
+            var message = new Message { Subject = content, Body = sesBody };
+
+            sendRequest.Source = from;
+            try
+            {
+                destination.ToAddresses = new List<string>() { to };
+                if (bcc != null)
+                    destination.BccAddresses = bcc;
+                // A new client is built per message, so no connection is reused between sends.
+                var mail = new AmazonSimpleEmailServiceClient(new BasicAWSCredentials(accessKey, secretKey), RegionEndpoint.USEast1);
+                sendRequest.Message = message;
+                sendRequest.Destination = destination;
+                var sendEmailResult = await mail.SendEmailAsync(sendRequest);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+}
