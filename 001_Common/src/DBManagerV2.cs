@@ -1,6 +1,6 @@
-using Common.Enums;
 using Common.Modals;
-using Common.Modals.PowerBiSyncModel;
+using static Common.Modals.PowerBiSyncModel;
+using ColumnSettings = Common.Modals.ColumnSettings;
 using Common.Scheduler;
 using Jering.Javascript.NodeJS;
 using log4net;

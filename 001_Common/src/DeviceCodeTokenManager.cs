@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using Common.Modals;
-using Common.Modals.PowerBiSyncModel;
+using static Common.Modals.PowerBiSyncModel;
 using Common.Utils;
 using log4net;
 using Microsoft.IdentityModel.Clients.ActiveDirectory;

@@ -1,4 +1,4 @@
-using Common.Models.TableStorage;
+using static Common.Models.TableStorage;
 using Common.Modals;
 using Common.Security.Authentication.Token;
 using Common.Service;
@@ -446,6 +446,53 @@ namespace Common
             {
                 return null;
             }
+        }
+    
+        /// <summary>
+        /// Gives a custom token for a user stored in the user table, with the user's role. A user
+        /// that is not stored gets UnauthorizedAccessException. isAddScope changes nothing here.
+        /// </summary>
+        public static CustomToken GetToken(string tenantId, string userId, DateTime expiryDate, TokenAuthOptions tokenOptions, string userTableName, string userName, NodeConfig nodeConfig, CommonDBSettings sqlSettings, bool isAddScope = false)
+        {
+            var users = new System.Data.DataTable();
+            using (var connection = DBManagerV2.GetDBConnection(sqlSettings.DBPath))
+            using (var adapter = new System.Data.SQLite.SQLiteDataAdapter("SELECT UserRole FROM [" + userTableName + "] WHERE UserId = @userId", connection))
+            {
+                adapter.SelectCommand.Parameters.AddWithValue("@userId", userId ?? string.Empty);
+                adapter.Fill(users);
+            }
+            if (users.Rows.Count == 0)
+                throw new UnauthorizedAccessException("User " + userId + " is not stored");
+            return CreateCustomToken(tenantId, userId, userName, users.Rows[0]["UserRole"].ToString(), expiryDate, tokenOptions);
+        }
+
+        /// <summary>
+        /// Gives the anonymous identity a custom token with the global admin role.
+        /// </summary>
+        public static CustomToken GetCustomToken(string tenantId, string userId, DateTime expiryDate, TokenAuthOptions tokenOptions, string userTableName, string userName, NodeConfig nodeConfig, CommonDBSettings sqlSettings)
+        {
+            return CreateCustomToken(tenantId, userId, userName, nodeConfig.GlobalAdminRole, expiryDate, tokenOptions);
+        }
+
+        private static CustomToken CreateCustomToken(string tenantId, string userId, string userName, string roleName, DateTime expiryDate, TokenAuthOptions tokenOptions)
+        {
+            var claims = new List<System.Security.Claims.Claim>
+            {
+                new System.Security.Claims.Claim("oid", userId ?? string.Empty),
+                new System.Security.Claims.Claim("tid", tenantId ?? string.Empty),
+                new System.Security.Claims.Claim("name", userName ?? string.Empty),
+                new System.Security.Claims.Claim(System.Security.Claims.ClaimTypes.Role, roleName ?? string.Empty)
+            };
+            JwtSecurityTokenHandler handler = new JwtSecurityTokenHandler();
+            var jsToken = handler.CreateToken(new SecurityTokenDescriptor()
+            {
+                Audience = tokenOptions.Audience,
+                Issuer = tokenOptions.Issuer,
+                SigningCredentials = tokenOptions.SigningCredentials,
+                Subject = new System.Security.Claims.ClaimsIdentity(claims),
+                Expires = expiryDate
+            });
+            return new CustomToken { token = handler.WriteToken(jsToken), roleName = roleName };
         }
     }
 }

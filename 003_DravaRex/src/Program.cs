@@ -120,8 +120,10 @@ namespace DravaRex
         public static IWebHostBuilder CreateWebHostBuilderWithWindowService(string[] args)
             => WebHost.CreateDefaultBuilder(args)
                 .ConfigureLogging((hostingContext, logging) => {
-                    // The Windows event log is added alongside the default logging providers.
-                    logging.AddEventLog();
+                    // The Windows event log is added alongside the default logging providers; it
+                    // exists on Windows only.
+                    if (OperatingSystem.IsWindows())
+                        logging.AddEventLog();
                 })
                 .ConfigureAppConfiguration((context, config) => {
                 }

@@ -53,11 +53,11 @@ namespace Common.CSharpTimer
             {
                 var libraryPath = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.powerbiSyncLib, "index.js"));
                 var result = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath).DoExecute(false);
-                RunningSchedules = JsonConvert.DeserializeObject<JObject>(result);
+                RunningSchedules = JsonConvert.DeserializeObject<JObject>((string)result);
             }
             var libraryPath1 = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.plannerSyncLib, "nodeSync.js"));
             var result1 = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath1).DoExecute(false);
-            JObject Schedule = JsonConvert.DeserializeObject<JObject>(result1);
+            JObject Schedule = JsonConvert.DeserializeObject<JObject>((string)result1);
             // Running jobs are counted as top-level keys after merging, so a key reported by both
             // engines counts once.
             RunningSchedules.Merge(Schedule);

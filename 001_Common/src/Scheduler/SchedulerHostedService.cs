@@ -1,6 +1,7 @@
 using AppWithScheduler.Code.Cron;
 using Common.Modals;
 using log4net;
+using NCrontab;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

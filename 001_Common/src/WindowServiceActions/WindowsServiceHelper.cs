@@ -377,6 +377,60 @@ namespace Common.WindowServiceActions
         }
 
         /// <summary>
+        /// Creates an auto-start service that runs in its own process and sets its description.
+        /// A null user name runs it as LocalSystem. Returns false when the manager or the create
+        /// call fails.
+        /// </summary>
+        public static bool InstallService(string serviceExePath, string serviceName, string serviceDisplayName, string username, string password, string serviceDescription)
+        {
+            IntPtr scman = OpenSCManager(".", null, (Int32)ServiceAccess.SC_MANAGER_CREATE_SERVICE);
+            if (scman == IntPtr.Zero)
+                return false;
+            try
+            {
+                IntPtr svc = CreateService(scman, serviceName, serviceDisplayName, (Int32)SCManagerAccess.GENERIC_ALL,
+                    (Int32)ServiceAccess.SERVICE_WIN32_OWN_PROCESS, (Int32)ServiceAccess.SERVICE_AUTO_START,
+                    (Int32)ServiceAccess.SERVICE_ERROR_NORMAL, serviceExePath, null, 0, null, username, password);
+                if (svc == IntPtr.Zero)
+                    return false;
+                // SERVICE_CONFIG_DESCRIPTION is info level 1.
+                IntPtr description = Marshal.AllocHGlobal(Marshal.SizeOf<Service_Config_Description>());
+                Marshal.StructureToPtr(new Service_Config_Description { description = serviceDescription }, description, false);
+                ChangeServiceConfig2(svc, 1, description);
+                Marshal.FreeHGlobal(description);
+                CloseServiceHandle(svc);
+                return true;
+            }
+            finally
+            {
+                CloseServiceHandle(scman);
+            }
+        }
+
+        /// <summary>
+        /// Marks the service for deletion; returns false when it cannot be opened or deleted.
+        /// </summary>
+        public static bool UnInstallService(string serviceName)
+        {
+            IntPtr scman = OpenSCManager(".", null, (Int32)SCManagerAccess.GENERIC_ALL);
+            if (scman == IntPtr.Zero)
+                return false;
+            try
+            {
+                IntPtr svc = OpenService(scman, serviceName, (Int32)ServiceAccess.STANDARD_RIGHTS_REQUIRED);
+                if (svc == IntPtr.Zero)
+                    return false;
+                int deleted = DeleteService(svc);
+                CloseServiceHandle(svc);
+                return deleted != 0;
+            }
+            finally
+            {
+                CloseServiceHandle(scman);
+            }
+        }
+
+        /// <summary>
         /// Any failure is swallowed, including Stop on an already stopped service, so the service
         /// may be left stopped. The waits have no timeout.
         /// </summary>

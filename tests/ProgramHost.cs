@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using DravaRex;
+using Microsoft.AspNetCore.TestHost;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs the program through Program's own builder and Startup in a copy of its content folder
+    /// (beside a link to stubs/, which the shipped settings name as ../stubs), with settings
+    /// overridden by "Section:Key" pairs. The working directory is the copy while it runs.
+    /// </summary>
+    public sealed class ProgramHost : IDisposable
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+        public string ContentRoot { get; }
+        public TestServer Server { get; }
+        private readonly string _root;
+        private readonly string _previousDirectory;
+
+        public ProgramHost(IDictionary<string, string> settings = null)
+        {
+            _root = Directory.CreateTempSubdirectory("dravarex").FullName;
+            ContentRoot = Path.Combine(_root, "003_DravaRex");
+            CopyContent(Path.Combine(RepoRoot, "003_DravaRex"), ContentRoot);
+            Directory.CreateSymbolicLink(Path.Combine(_root, "stubs"), Path.Combine(RepoRoot, "stubs"));
+            WriteSettings(Path.Combine(ContentRoot, "appsettings.json"), settings);
+            _previousDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(ContentRoot);
+            Server = new TestServer(Program.CreateWebHostBuilderWithWindowService(new string[0]));
+        }
+
+        public HttpClient CreateClient(string bearerToken = null)
+        {
+            HttpClient client = Server.CreateClient();
+            if (bearerToken != null)
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
+            return client;
+        }
+
+        public static void WriteSettings(string path, IDictionary<string, string> settings)
+        {
+            var json = JObject.Parse(File.ReadAllText(path));
+            foreach (var setting in settings ?? new Dictionary<string, string>())
+            {
+                string[] keys = setting.Key.Split(':');
+                JObject section = json;
+                for (int i = 0; i < keys.Length - 1; i++)
+                    section = (JObject)(section[keys[i]] ??= new JObject());
+                section[keys[keys.Length - 1]] = setting.Value;
+            }
+            File.WriteAllText(path, json.ToString());
+        }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            Directory.SetCurrentDirectory(_previousDirectory);
+            try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        private static void CopyContent(string source, string target)
+        {
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(source))
+            {
+                if (!file.EndsWith(".csproj"))
+                    File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+            }
+            foreach (string folder in new[] { "Resources", "wwwroot" })
+            {
+                string from = Path.Combine(source, folder);
+                if (!Directory.Exists(from))
+                    continue;
+                foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                {
+                    string to = Path.Combine(target, Path.GetRelativePath(source, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(to));
+                    File.Copy(file, to);
+                }
+            }
+            Directory.CreateDirectory(Path.Combine(target, "Data"));
+        }
+
+        private static string FindRepoRoot()
+        {
+            string folder = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(folder, "DravaRex.sln")))
+                folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+    }
+}
