@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using DravaRex;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -25,7 +27,9 @@ namespace Tests
         private readonly string _root;
         private readonly string _previousDirectory;
 
-        public ProgramHost(IDictionary<string, string> settings = null)
+        /// <param name="prepare">Runs in the content folder before the program starts.</param>
+        /// <param name="testServices">Changes the program's services after Startup's.</param>
+        public ProgramHost(IDictionary<string, string> settings = null, Action prepare = null, Action<IServiceCollection> testServices = null)
         {
             _root = Directory.CreateTempSubdirectory("dravarex").FullName;
             ContentRoot = Path.Combine(_root, "003_DravaRex");
@@ -34,7 +38,11 @@ namespace Tests
             WriteSettings(Path.Combine(ContentRoot, "appsettings.json"), settings);
             _previousDirectory = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(ContentRoot);
-            Server = new TestServer(Program.CreateWebHostBuilderWithWindowService(new string[0]));
+            prepare?.Invoke();
+            var builder = Program.CreateWebHostBuilderWithWindowService(new string[0]);
+            if (testServices != null)
+                builder.ConfigureTestServices(testServices);
+            Server = new TestServer(builder);
         }
 
         public HttpClient CreateClient(string bearerToken = null)
@@ -43,6 +51,16 @@ namespace Tests
             if (bearerToken != null)
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
             return client;
+        }
+
+        /// <summary>
+        /// The anonymous custom token, as GET /AzureAuth/GetCustomToken gives it when
+        /// CommonProps:AllowAnonymous is "true".
+        /// </summary>
+        public async Task<string> GetAnonymousTokenAsync()
+        {
+            string answer = await CreateClient().GetStringAsync("/AzureAuth/GetCustomToken");
+            return (string)JObject.Parse(answer)["access_token"];
         }
 
         public static void WriteSettings(string path, IDictionary<string, string> settings)

@@ -371,6 +371,7 @@ namespace Common
                             LibraryKey = dataRow["LibraryKey"].ToString(),
                             LastRunTime = dataRow["LastRunTime"].ToString(),
                             NextRunTime = dataRow["NextRunTime"].ToString(),
+                            StartTime = dataRow["StartTime"].ToString(),
                             Type = dataRow["Type"].ToString(),
                             Key = dataRow["Key"].ToString(),
                             CreatedTime = dataRow["CreatedTime"].ToString(),
