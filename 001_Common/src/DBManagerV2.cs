@@ -26,7 +26,7 @@ namespace Common
     public class DBManagerV2
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        private static CommonDBSettings _SqlSettings;
+        internal static CommonDBSettings _SqlSettings;
         public static NodeConfig _nodeConfig;
         public static JalviMexAutomateDBSettings _jalviMexAutomateDBSettings;
         public static MailBoxMigrationSettings _MailBoxMigrationSettings;

@@ -65,7 +65,7 @@ namespace Common
         {
             dynamic filedata = GetFileDataAsDynamic();
             var roles = ((Dictionary<string, string>)filedata.Roles.ToObject<Dictionary<string, string>>()).ToList().Where(x => x.Value == "*").Select(x => x.Key).ToList();
-            if (roles.IsCountNotZero())
+            if (!roles.IsCountNotZero())
                 throw new InvalidOperationException("Full access role does not defined in Config file");
             return roles;
         }

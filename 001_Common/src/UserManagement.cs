@@ -150,12 +150,17 @@ namespace Common
 
         private static List<User> GetUserListFromDb()
         {
-            return null;
+            return DBManagerV2.GetAllDataFromUserTableDB(DBManagerV2._SqlSettings.UserTableName);
         }
 
         private static void UpdateUserListIntoDb(List<User> users)
         {
-
+            string tableName = DBManagerV2._SqlSettings.UserTableName;
+            DBManagerV2.RunQuery("DELETE FROM [" + tableName + "]");
+            foreach (var user in users)
+            {
+                DBManagerV2.AddDataInTable(tableName, user.GetType().GetProperties(), user);
+            }
         }
     }
 }
