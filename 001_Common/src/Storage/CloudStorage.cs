@@ -18,9 +18,7 @@ namespace Common.Storage
         {
             tableName.ArgumentNotNullOrEmpty(nameof(tableName));
             var table = GetTableReference(tableName);
-            // The create call is not awaited, so the table may not exist yet when first used, and
-            // failures are unobserved.
-            table.CreateIfNotExistsAsync();
+            table.CreateIfNotExistsAsync().GetAwaiter().GetResult();
             return table;
         }
 
@@ -60,9 +58,7 @@ namespace Common.Storage
         public static void Upload(this CloudBlobContainer blobContainer, string filePath, string fileContent)
         {
             var blob = blobContainer.GetBlockBlobReference(filePath);            
-            // Fire-and-forget upload: the method returns before the upload finishes, and errors
-            // are lost.
-            blob.UploadTextAsync(fileContent);
+            blob.UploadTextAsync(fileContent).GetAwaiter().GetResult();
         }
 
         public static Task<string> Download(this CloudBlobContainer blobContainer, string filePath)

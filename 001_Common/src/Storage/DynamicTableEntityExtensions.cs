@@ -184,7 +184,7 @@ namespace Common.Storage
         {
             var dataReturn = data;
             var entity = await data.GetSingle(tableName);
-            return GetNewObjectFromDynamicTable(dataReturn, entity) as GingerTable;
+            return entity == null ? null : GetNewObjectFromDynamicTable(dataReturn, entity) as GingerTable;
         }
 
         /// <summary>
