@@ -31,11 +31,8 @@ namespace Tests
         /// <param name="testServices">Changes the program's services after Startup's.</param>
         public ProgramHost(IDictionary<string, string> settings = null, Action prepare = null, Action<IServiceCollection> testServices = null)
         {
-            _root = Directory.CreateTempSubdirectory("dravarex").FullName;
-            ContentRoot = Path.Combine(_root, "003_DravaRex");
-            CopyContent(Path.Combine(RepoRoot, "003_DravaRex"), ContentRoot);
-            Directory.CreateSymbolicLink(Path.Combine(_root, "stubs"), Path.Combine(RepoRoot, "stubs"));
-            WriteSettings(Path.Combine(ContentRoot, "appsettings.json"), settings);
+            ContentRoot = CreateContentFolder(settings);
+            _root = Path.GetDirectoryName(ContentRoot);
             _previousDirectory = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(ContentRoot);
             prepare?.Invoke();
@@ -43,6 +40,19 @@ namespace Tests
             if (testServices != null)
                 builder.ConfigureTestServices(testServices);
             Server = new TestServer(builder);
+        }
+
+        /// <summary>
+        /// A temp copy of the program's content folder with the settings overridden; gives its path.
+        /// </summary>
+        public static string CreateContentFolder(IDictionary<string, string> settings)
+        {
+            string root = Directory.CreateTempSubdirectory("dravarex").FullName;
+            string contentRoot = Path.Combine(root, "003_DravaRex");
+            CopyContent(Path.Combine(RepoRoot, "003_DravaRex"), contentRoot);
+            Directory.CreateSymbolicLink(Path.Combine(root, "stubs"), Path.Combine(RepoRoot, "stubs"));
+            WriteSettings(Path.Combine(contentRoot, "appsettings.json"), settings);
+            return contentRoot;
         }
 
         public HttpClient CreateClient(string bearerToken = null)

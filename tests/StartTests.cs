@@ -1,4 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -13,6 +21,51 @@ namespace Tests
             string answer = await host.CreateClient().GetStringAsync("/api/values");
             Assert.Equal("[\"value1\",\"value2\"]", answer);
             Assert.True(File.Exists(Path.Combine(host.ContentRoot, "Data", "DravaRex.sqlite")));
+        }
+
+        [Fact]
+        public async Task HttpsStartServesWithTheCertificateFoundByThumbprint()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            using var certificate = X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(certificate);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string contentRoot = ProgramHost.CreateContentFolder(new Dictionary<string, string>
+            {
+                { "CommonProps:WindowServiceSettings:HttpsEnabled", "true" },
+                { "CommonProps:WindowServiceSettings:WindowServiceHttpsPort", port.ToString() },
+                { "CommonProps:HttpsCertificateConfig:ThumbPrint", certificate.Thumbprint.ToLower() }
+            });
+            var program = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "DravaRex.dll")}\" --console") { WorkingDirectory = contentRoot, RedirectStandardOutput = true });
+            try
+            {
+                string servedThumbprint = null;
+                using var client = new HttpClient(new HttpClientHandler
+                {
+                    ServerCertificateCustomValidationCallback = (message, served, chain, errors) => (servedThumbprint = served.Thumbprint) != null
+                });
+                string answer = null;
+                for (int i = 0; i < 150 && answer == null; i++)
+                {
+                    try { answer = await client.GetStringAsync($"https://localhost:{port}/api/values"); }
+                    catch (HttpRequestException) { await Task.Delay(200); }
+                }
+                Assert.Equal("[\"value1\",\"value2\"]", answer);
+                Assert.Equal(certificate.Thumbprint, servedThumbprint);
+            }
+            finally
+            {
+                program.Kill(true);
+                store.Remove(certificate);
+                Directory.Delete(Path.GetDirectoryName(contentRoot), true);
+            }
         }
     }
 }
