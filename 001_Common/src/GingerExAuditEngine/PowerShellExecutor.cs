@@ -1,13 +1,15 @@
 using System;
 using System.Linq;
 using System.Management.Automation;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GingerExAuditEngine
 {
     /// <summary>
     /// Runs an auditor command in-process with PowerShell. The command reads its input from the
-    /// variable $InputData; its last output comes back as a JObject of its properties, a string as
+    /// variable $InputData; its last output comes back as the JSON of its properties (a JRaw, which
+    /// serializes as that object and still compares with a string as a dynamic value), a string as
     /// it is, and no output as an empty string.
     /// </summary>
     public class PowerShellExecutor
@@ -45,7 +47,7 @@ namespace GingerExAuditEngine
                 var result = new JObject();
                 foreach (var property in last.Properties)
                     result[property.Name] = property.Value == null ? JValue.CreateNull() : JToken.FromObject(property.Value);
-                return result;
+                return new JRaw(result.ToString(Formatting.None));
             }
         }
     }

@@ -94,17 +94,17 @@ namespace Common.Scheduler
                         // that is not FsAudit or LogonAudit is treated as AdAudit.
                         if (appAndAction[0] == "FsAudit")
                         {
-                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/FsAuditor.dll", _configuration["FsAuditDllPath"]);
+                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/FsAuditor.dll", _configuration["GingerExAuditor:FsAuditDllPath"]);
 
                         }
                         else if (appAndAction[0] == "LogonAudit")
                         {
-                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/LogonAuditor.dll", _configuration["LogonAuditDllPath"]);
+                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/LogonAuditor.dll", _configuration["GingerExAuditor:LogonAuditDllPath"]);
 
                         }
                         else 
                         {
-                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/AdAuditor.dll", _configuration["AdAuditDllPath"]);
+                            updatedCommand = actionClaim.Command.Replace("[~EXECUTINGDIR]/AdAuditor.dll", _configuration["GingerExAuditor:AdAuditDllPath"]);
                         }
                         GingerExAuditEngine.PowerShellExecutor callPowerShellExecute = new GingerExAuditEngine.PowerShellExecutor(updatedCommand, Schedule.Input, "");
                         result = callPowerShellExecute.DoExecute();

@@ -50,7 +50,7 @@ namespace DravaRex.Controllers
             if (isAuthenticated)
             {
                 dynamic token = TokenManager.GetToken(tenantId, userId, expiryDate, tokenOptions, _configuration["CommonProps:DBSettings:UserTableName"], userName, _nodeConfig, _SqlSettings, json.isAddScope);
-                return new { isAuthenticated = data.isAuthenticated, userId= userId, token= token.token, expiryDate = expiryDate, userName = userName, roleName = token.roleName };
+                return new { isAuthenticated = data.Result.isAuthenticated, userId= userId, token= token.token, expiryDate = expiryDate, userName = userName, roleName = token.roleName };
             }
             return message;
         }
