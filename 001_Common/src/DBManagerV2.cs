@@ -981,11 +981,11 @@ namespace Common
                         SourceMailId = dataRow["SourceMailId"].ToString(),
                         Message = dataRow["Message"].ToString(),
                         LastUpdatedTime = dataRow["LastUpdatedTime"].ToString(),
-                        SourceItemId = dataRow["SourceItemId"].ToString(),
+                        SourceItemId = JsonConvert.DeserializeObject(dataRow["SourceItemId"].ToString()),
                         SourceItemClass = dataRow["SourceItemClass"].ToString(),
                         Status = dataRow["Status"].ToString(),
                         StatusCode = dataRow["StatusCode"].ToString(),
-                        Details = dataRow["Details"].ToString(),
+                        Details = JsonConvert.DeserializeObject(dataRow["Details"].ToString()),
                         SourceMailKey = dataRow["SourceMailKey"].ToString()
                     };
                     values.Add(data);

@@ -315,7 +315,7 @@ namespace GroupMailMigration
             // so the same mail can be tracked separately for each target. A stored row replaces
             // the fresh record, which is how items already migrated in an earlier run are
             // recognised.
-            MigrationStatus migrationInfo = DBManagerV2.GetMailMigrationStatus(item.Id.UniqueId + "_" + importInfo.targetGroupAddress, sqlDbPath);
+            MigrationStatus migrationInfo = JsonConvert.DeserializeObject<MigrationStatus>(JsonConvert.SerializeObject(DBManagerV2.GetMailMigrationStatus(item.Id.UniqueId + "_" + importInfo.targetGroupAddress, sqlDbPath)));
             if (migrationInfo != null)
             {
                 mailmigrationStatus = migrationInfo;
@@ -476,7 +476,7 @@ namespace GroupMailMigration
         {
             // SourceItemId must hold the ItemId JSON written by migrateMail, and the UniqueId of
             // the rebuilt id is used to form the key.
-            ItemId itemId = JsonConvert.DeserializeObject<ItemId>(item.SourceItemId);
+            ItemId itemId = JsonConvert.DeserializeObject<ItemId>(item.SourceItemId.ToString());
             string status = null;
             // The status fields are taken from the submitted item, not from the database, so an
             // entry sent with SuccessCode is skipped.
