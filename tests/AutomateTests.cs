@@ -29,6 +29,8 @@ namespace Tests
             {
                 { "CommonProps:AppName", "JalviMexAutomate" },
                 { "JalviMexAutomate:SchdeuleAllowed", "0" },
+                { "JalviMexAutomate:ServiceHost", "http://127.0.0.1:5000" },
+                { "JalviMexAutomate:LicenseInfo:VelsatoBoardsProLicenseId", "boards-1" },
                 { "JalviMexAutomate:DBSettings:ScheduleInfoTableName", "ScheduleInfo" }
             });
             CSharpTimer.stateTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -85,8 +87,8 @@ namespace Tests
             Assert.Empty(NodeService.NodeQueuedCall);
             var run = (await Running(host))["s1"];
             Assert.Equal("runSyncTask", (string)run["command"]);
-            Assert.Equal("http://localhost:5000", (string)run["serviceHost"]);
-            Assert.Equal("http://localhost", (string)run["licenseInfo"]["Item1"]);
+            Assert.Equal("http://127.0.0.1:5000", (string)run["serviceHost"]);
+            Assert.Equal("boards-1", (string)run["licenseInfo"]["Item3"]);
         }
 
         [Fact]
