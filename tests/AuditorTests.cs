@@ -20,8 +20,7 @@ namespace Tests
 
         private static async Task<HttpClient> AdminClient(ProgramHost host)
         {
-            string answer = await host.CreateClient().GetStringAsync("/AzureAuth/GetCustomToken");
-            return host.CreateClient((string)JObject.Parse(answer)["access_token"]);
+            return host.CreateClient(await host.GetAnonymousTokenAsync());
         }
 
         private static Task<HttpResponseMessage> Post(HttpClient client, string url, object body)

@@ -25,7 +25,7 @@ namespace Tests
         public async Task UserManagementEndpointsKeepUsersAndAnswerRolesForGlobalAdminOnly()
         {
             using var host = new ProgramHost(new Dictionary<string, string> { { "CommonProps:AllowAnonymous", "true" } });
-            var token = JObject.Parse(await host.CreateClient().GetStringAsync("/AzureAuth/GetCustomToken"))["access_token"].ToString();
+            var token = await host.GetAnonymousTokenAsync();
             var client = host.CreateClient(token);
             var created = await client.PostAsync("/UserManagement/CreateDatabaseAndTable", null);
             Assert.Equal("Db and Table added", await created.Content.ReadAsStringAsync());
