@@ -1,4 +1,5 @@
 using System;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Common.Modals;
 using Common.Service;
@@ -25,6 +26,11 @@ namespace Tests
                 HistoryCollectionID = "history", HistoryPartitionKey = "ListOrFolderId",
                 RunningQueueCollectionID = "running", RunningQueuePartitionKey = "Key"
             };
+            using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+            {
+                try { await http.GetAsync(settings.EndPointUrl); }
+                catch (Exception e) { throw new InvalidOperationException("No Cosmos DB stand-in at " + settings.EndPointUrl + " (stubs/cosmos/start.sh, SSL_CERT_FILE): " + e.Message); }
+            }
             var service = new SubscriptionService(settings, null);
             var client = new DocumentClient(new Uri(settings.EndPointUrl), settings.PrimaryKey);
             await service.CreateConfigDatabase();

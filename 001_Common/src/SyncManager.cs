@@ -60,7 +60,7 @@ namespace Common
         /// The whole file is read, changed and rewritten, so each call costs one full read and one
         /// full write.
         /// </summary>
-        public void UpdateSubscriptionInfoInJSON(string Id, Object NotifiedTime, string from)
+        public void UpdateSubscriptionInfoInJSON(string Id, dynamic NotifiedTime, string from)
         {
             try
             {

@@ -124,7 +124,7 @@ namespace Stubs.Outlook
                     {
                         return Error(409, "ErrorFolderExists", "A folder with the specified name already exists.");
                     }
-                    var folder = new JsonObject { ["Id"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()), ["Name"] = name, ["Properties"] = new JsonArray() };
+                    var folder = new JsonObject { ["Id"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).Replace('+', '-').Replace('/', '_'), ["Name"] = name, ["Properties"] = new JsonArray() };
                     folders.Add(folder);
                     return (201, Shown(folder, null));
                 }
