@@ -10,5 +10,8 @@ pids=""
 trap 'kill $pids 2>/dev/null; rm -rf "$data"' EXIT
 azurite_pid=$(stubs/azurite/start.sh "$data/azurite") || exit 1
 pids="$pids $azurite_pid"
+cosmos=$(stubs/cosmos/start.sh "$data/cosmos" 8081) || exit 1
+pids="$pids $(cat "$data/cosmos/cosmos.pid")"
+eval "$(echo "$cosmos" | grep '^export')"
 rm -rf TestResults
 dotnet test DravaRex.sln --no-build --logger "trx;LogFileName=results.trx" --results-directory TestResults
