@@ -13,17 +13,12 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 namespace Stubs.AzureAdSignIn
 {
-    public sealed class SignInServer : IDisposable
+    public sealed class SignInServer : LoopbackServer
     {
         private const int CodeLifetimeSeconds = 900;
         private const int TokenLifetimeSeconds = 3600;
@@ -39,28 +34,17 @@ namespace Stubs.AzureAdSignIn
             public string Upn, ClientId, Tenant;
         }
 
-        private readonly WebApplication _app;
         private readonly ConcurrentDictionary<string, DeviceGrant> _deviceGrants = new ConcurrentDictionary<string, DeviceGrant>();
         private readonly ConcurrentDictionary<string, RefreshGrant> _refreshGrants = new ConcurrentDictionary<string, RefreshGrant>();
-
-        /// <summary>The server's base address, http://127.0.0.1:port, without a trailing slash.</summary>
-        public string Address { get; }
 
         /// <summary>The authority of the "common" tenant, with the trailing slash the callers join paths onto.</summary>
         public string Authority => Address + "/common/";
 
-        public SignInServer()
+        protected override void MapRoutes(WebApplication app)
         {
-            // An empty builder reads no settings file, whatever the working directory.
-            var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
-            builder.WebHost.UseKestrelCore().UseUrls("http://127.0.0.1:0");
-            builder.Services.AddRoutingCore();
-            _app = builder.Build();
-            _app.MapPost("/{tenant}/oauth2/v2.0/devicecode", DeviceCode);
-            _app.MapPost("/{tenant}/oauth2/token", Token);
-            _app.MapPost("/{tenant}/oauth2/v2.0/token", Token);
-            _app.Start();
-            Address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            app.MapPost("/{tenant}/oauth2/v2.0/devicecode", DeviceCode);
+            app.MapPost("/{tenant}/oauth2/token", Token);
+            app.MapPost("/{tenant}/oauth2/v2.0/token", Token);
         }
 
         /// <summary>
@@ -190,19 +174,6 @@ namespace Stubs.AzureAdSignIn
         private static Task Error(HttpContext ctx, string error, string description)
         {
             return Answer(ctx, 400, new Dictionary<string, object> { ["error"] = error, ["error_description"] = description });
-        }
-
-        private static Task Answer(HttpContext ctx, int status, object body)
-        {
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
-            return ctx.Response.WriteAsync(JsonSerializer.Serialize(body));
-        }
-
-        public void Dispose()
-        {
-            _app.StopAsync().GetAwaiter().GetResult();
-            ((IDisposable)_app).Dispose();
         }
     }
 }

@@ -10,36 +10,20 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Stubs.AzureAdSignIn;
 
 namespace Stubs.W365Licence
 {
-    public sealed class LicenceServer : IDisposable
+    public sealed class LicenceServer : LoopbackServer
     {
         private const int TokenLifetimeSeconds = 3600;
-        private readonly WebApplication _app;
 
-        /// <summary>The server's base address, http://127.0.0.1:port, without a trailing slash.</summary>
-        public string Address { get; }
-
-        public LicenceServer()
+        protected override void MapRoutes(WebApplication app)
         {
-            // An empty builder reads no settings file, whatever the working directory.
-            var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
-            builder.WebHost.UseKestrelCore().UseUrls("http://127.0.0.1:0");
-            builder.Services.AddRoutingCore();
-            _app = builder.Build();
-            _app.MapPost("/api/Authentication/requestTokenFromExternalApp", RequestTokenFromExternalApp);
-            _app.MapGet("/api/Authentication/request", ctx => AccessToken(ctx, BearerPayload(ctx)));
-            _app.MapGet("/api/Account/getAppToken", ctx => Answer(ctx, 403, new { error = "no_licence", error_description = "The user holds no valid licence, so no app token is issued" }));
-            _app.Start();
-            Address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            app.MapPost("/api/Authentication/requestTokenFromExternalApp", RequestTokenFromExternalApp);
+            app.MapGet("/api/Authentication/request", ctx => AccessToken(ctx, BearerPayload(ctx)));
+            app.MapGet("/api/Account/getAppToken", ctx => Answer(ctx, 403, new { error = "no_licence", error_description = "The user holds no valid licence, so no app token is issued" }));
         }
 
         private async Task RequestTokenFromExternalApp(HttpContext ctx)
@@ -83,19 +67,6 @@ namespace Stubs.W365Licence
         private static string Text(JsonElement element, string name)
         {
             return element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-        }
-
-        private static Task Answer(HttpContext ctx, int status, object body)
-        {
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
-            return ctx.Response.WriteAsync(JsonSerializer.Serialize(body));
-        }
-
-        public void Dispose()
-        {
-            _app.StopAsync().GetAwaiter().GetResult();
-            ((IDisposable)_app).Dispose();
         }
     }
 }
