@@ -10,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// SubscriptionService on the Cosmos DB stand-in; each test has its own database. The stand-in's
-    /// read feed ignores the partition key, so read-feed lookups run with one document in view.
+    /// SubscriptionService on the Cosmos DB stand-in; each test has its own database. The read-feed
+    /// lookups run with another key's document stored first.
     /// </summary>
     public class SubscriptionServiceTests
     {
@@ -21,6 +21,7 @@ namespace Tests
         public async Task UserInfoIsCreatedReadUpdatedAndDeleted()
         {
             var (_, svc, _) = await CosmosStore.CreateAsync();
+            await svc.CreateUserCollectionData(new UserCollection { id = "b@x.com", UserName = "b@x.com", RefreshToken = "b" });
             var user = await svc.CreateUserCollectionData(new UserCollection { id = "a@x.com", UserName = "a@x.com", RefreshToken = "r1" });
             Assert.NotNull(user._self);
             var read = await svc.GetUserInfobyUserName("a@x.com");
@@ -37,8 +38,8 @@ namespace Tests
             var (_, svc, _) = await CosmosStore.CreateAsync();
             var a = await svc.CreateSpSubscriptionData(new SPSubscription { id = "L1", ListId = "L1", SubscriptionId = "S1", Mapping = "m1", TenantId = "t1", SubscriptionOwner = "o1", Users = Users("a@x.com"),
                 InvitationSent = new List<InvitationInfo> { new InvitationInfo { From = "a@x.com", To = "b@x.com" } } });
-            Assert.Equal("S1", (await svc.GetSPSubscriptionByListId("L1")).SubscriptionId);
             var b = await svc.CreateSpSubscriptionData(new SPSubscription { id = "L2", ListId = "L2", SubscriptionId = "S2", Mapping = "m2", TenantId = "t2", SubscriptionOwner = "o2", Users = Users("b@x.com") });
+            Assert.Equal("S2", (await svc.GetSPSubscriptionByListId("L2")).SubscriptionId);
             Assert.Equal("L2", (await svc.GetSpSubscriptionBySubscriptionId("S2")).ListId);
             Assert.Equal("L1", Assert.Single(await svc.GetAllSpSubscriptionByMapping("m1")).id);
             Assert.Equal("L2", Assert.Single(await svc.GetAllSpSubscriptionByTenantId("t2")).id);
@@ -60,8 +61,8 @@ namespace Tests
         {
             var (_, svc, _) = await CosmosStore.CreateAsync();
             var f1 = await svc.CreateToDoSubscriptionData(new ToDoSubscription { id = "F1", TaskFolderId = "F1", UserName = "a@x.com", SubscriptionId = "S1" });
-            Assert.Equal("S1", (await svc.GetToDoSubscriptionByTaskFolderId("F1")).SubscriptionId);
             var f2 = await svc.CreateToDoSubscriptionData(new ToDoSubscription { id = "F2", TaskFolderId = "F2", UserName = "b@x.com", SubscriptionId = "S2" });
+            Assert.Equal("S2", (await svc.GetToDoSubscriptionByTaskFolderId("F2")).SubscriptionId);
             Assert.Equal("F2", (await svc.GetToDoSubscriptionByUserId("b@x.com")).TaskFolderId);
             f1.SubscriptionId = "S3";
             await svc.UpdateToDoSubscription(f1);
@@ -93,6 +94,7 @@ namespace Tests
         public async Task CheckRunStatusForkeyLetsARunStartUnlessAnotherRanLessThanAnHourAgo(string status, int minutesAgo, bool mayRun, string after)
         {
             var (s, svc, client) = await CosmosStore.CreateAsync();
+            await svc.CreateRunningKeyStatus(new RunningKeyStatus { Key = "j", Type = "t", Status = "Running" });
             if (status != null)
             {
                 await client.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(s.DatabaseId, s.RunningQueueCollectionID), new RunningKeyStatus { id = "k", Key = "k", Type = "t", Status = status,

@@ -24,6 +24,15 @@ namespace Tests
         [Fact]
         public async Task UserManagementEndpointsKeepUsersAndAnswerRolesForGlobalAdminOnly()
         {
+            // Startup sets up no database in the Matrix mode: the listing creates the missing user table.
+            using (var matrix = new ProgramHost(new Dictionary<string, string> { { "CommonProps:AllowAnonymous", "true" }, { "CommonProps:AppName", "Matrix" } }))
+            {
+                var matrixClient = matrix.CreateClient(await matrix.GetAnonymousTokenAsync());
+                Assert.Equal("[]", await matrixClient.GetStringAsync("/UserManagement/GetAllUsersandRoles"));
+                await matrixClient.PostAsync("/UserManagement/AddUserAndRole", Json("{\"Id\":\"m1\",\"UserId\":\"m1\",\"Name\":\"Mia\"}"));
+                Assert.Equal("Mia", JArray.Parse(await matrixClient.GetStringAsync("/UserManagement/GetAllUsersandRoles")).Single()["name"].ToString());
+            }
+
             using var host = new ProgramHost(new Dictionary<string, string> { { "CommonProps:AllowAnonymous", "true" } });
             var token = await host.GetAnonymousTokenAsync();
             var client = host.CreateClient(token);

@@ -338,9 +338,9 @@ namespace Common
             {
                 log.Error("Error in Get All Data from user table " + e);
 
-                // The exact System.Data.SQLite message text, including \r\n, is compared. Any
+                // The exact System.Data.SQLite message text, with the platform line break, is compared. Any
                 // other wording is rethrown.
-                if (e.Message == "SQL logic error\r\nno such table: " + tablename)
+                if (e.Message == "SQL logic error" + Environment.NewLine + "no such table: " + tablename)
                 {
                     log.Info("SQL logic error\r\nno such table block");
                     CreateTables(tablename);
@@ -386,7 +386,7 @@ namespace Common
             {
                 log.Error("Error in Get All Data from DB " + e);
 
-                if (e.Message == "SQL logic error\r\nno such table: " + tablename)
+                if (e.Message == "SQL logic error" + Environment.NewLine + "no such table: " + tablename)
                 {
                     log.Info("SQL logic error\r\nno such table block");
                     CreateTables(tablename);

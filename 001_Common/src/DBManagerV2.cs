@@ -261,10 +261,10 @@ namespace Common
             catch (Exception ex)
             {
                 log.Error("Error in Get All Data from user table " + ex);
-                // The match is on the exact provider message text, including the CRLF. Any other
+                // The match is on the exact provider message text, with the platform line break. Any other
                 // wording falls through to the rethrow. When the text matches, the table is
                 // created and the method returns the empty list built before the failure.
-                if (ex.Message == "SQL logic error\r\nno such table: " + tablename)
+                if (ex.Message == "SQL logic error" + Environment.NewLine + "no such table: " + tablename)
                 {
                     log.Info("SQL logic error\r\nno such table block");
                     CreateTables(tablename);
@@ -307,7 +307,7 @@ namespace Common
                 log.Error("Error in Get All Data from DB " + ex);
                 // Same exact-message match as in the user table read. After the table is created,
                 // the empty list is returned.
-                if (ex.Message == "SQL logic error\r\nno such table: " + tablename)
+                if (ex.Message == "SQL logic error" + Environment.NewLine + "no such table: " + tablename)
                 {
                     log.Info("SQL logic error\r\nno such table block");
                     CreateTables(tablename);

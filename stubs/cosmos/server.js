@@ -1,10 +1,30 @@
 // Stands in for Azure Cosmos DB (SQL API): serves @vercel/cosmosdb-server over HTTPS on loopback
-// with the certificate and key named on the command line. The SDK asks the gateway for a query
+// with the certificate and key named on the command line. A read feed with a partition key gives
+// that partition's documents alone. The SDK asks the gateway for a query
 // plan before a cross-partition query; that request is answered here with a plain plan (one range,
 // no ORDER BY / aggregate rewriting), so the query itself runs on the server as sent, except that a
 // trailing OFFSET n LIMIT m is handed to the SDK.
 // Usage: node server.js <cert.pem> <key.pem> <port>
 const fs = require("fs");
+
+// The package's read feed of a collection's documents answers them all; Cosmos DB gives only the
+// documents of the partition key the request carries. The package's handler is swapped, before the
+// package loads its routes, for one that runs such a feed as a query on the collection's own
+// partition-key path.
+const readFeed = require("@vercel/cosmosdb-server/lib/handler/read-documents");
+const readItems = require("@vercel/cosmosdb-server/lib/handler/_read-items").default;
+const readAll = readFeed.default;
+readFeed.default = (account, req, res, params) => {
+    const key = req.headers["x-ms-documentdb-partitionkey"];
+    const collection = account.database(params.dbId).collection(params.collId);
+    const { paths } = (collection.read() || {}).partitionKey || {};
+    if (!key || !paths) {
+        return readAll(account, req, res, params);
+    }
+    const field = paths[0].split("/").slice(1).map(name => `[${JSON.stringify(name)}]`).join("");
+    const query = { query: `SELECT * FROM c WHERE c${field} = @key`, parameters: [{ name: "@key", value: JSON.parse(key)[0] }] };
+    return readItems(req, res, "Documents", options => collection.documents.query(query, options));
+};
 const { createHttpsServer } = require("@vercel/cosmosdb-server");
 
 const [cert, key, port] = process.argv.slice(2);
