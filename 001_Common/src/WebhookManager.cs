@@ -60,7 +60,7 @@ namespace Common
         /// </summary>
         public async Task<JObject> GetSharepointList(string siteUrl, string listId, string token)
         {
-            JObject list = JObject.Parse(await Send(HttpMethod.Get, siteUrl.TrimEnd('/') + "/_api/web/lists(guid'" + listId + "')", token, null));
+            JObject list = JObject.Parse(await Send(HttpMethod.Get, ListApi(siteUrl, listId), token, null));
             JObject web = JObject.Parse(await Send(HttpMethod.Get, siteUrl.TrimEnd('/') + "/_api/web?$select=Title", token, null));
             list["SiteTitle"] = web["Title"];
             return list;
@@ -72,7 +72,7 @@ namespace Common
         /// </summary>
         public async Task<SubscriptionModel> AddListWebHookAsync(string siteUrl, string listId, string notificationUrl, string token, int expirationDays)
         {
-            string listApi = siteUrl.TrimEnd('/') + "/_api/web/lists(guid'" + listId + "')";
+            string listApi = ListApi(siteUrl, listId);
             var body = new
             {
                 resource = listApi,
@@ -85,6 +85,11 @@ namespace Common
         private static string OutlookApi(string outlookUrl)
         {
             return outlookUrl.TrimEnd('/') + "/api/v2.0/me";
+        }
+
+        private static string ListApi(string siteUrl, string listId)
+        {
+            return siteUrl.TrimEnd('/') + "/_api/web/lists(guid'" + listId + "')";
         }
 
         private static async Task<string> Send(HttpMethod method, string url, string token, object body)
