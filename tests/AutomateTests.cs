@@ -28,6 +28,7 @@ namespace Tests
             var host = new ProgramHost(new Dictionary<string, string>
             {
                 { "CommonProps:AppName", "JalviMexAutomate" },
+                { "CommonProps:AllowAnonymous", "true" },
                 { "JalviMexAutomate:SchdeuleAllowed", "0" },
                 { "JalviMexAutomate:ServiceHost", "http://127.0.0.1:5000" },
                 { "JalviMexAutomate:LicenseInfo:VelsatoBoardsProLicenseId", "boards-1" },
@@ -58,11 +59,11 @@ namespace Tests
 
         // One minute's tick of a timer made as Startup makes it with the given slots, awaited to
         // its end.
-        private static Task Tick(ProgramHost host, int allowed)
+        private static Task Tick(ProgramHost host, int allowed, NodeConfig nodeConfig = null)
         {
             var services = host.Server.Services;
             var config = services.GetRequiredService<IConfiguration>();
-            var timer = new CSharpTimer(services.GetRequiredService<INodeJSService>(), services.GetRequiredService<NodeConfig>(), config["CommonProps:AppName"], config["JalviMexAutomate:VelsatoSyncEnabled"], allowed);
+            var timer = new CSharpTimer(services.GetRequiredService<INodeJSService>(), nodeConfig ?? services.GetRequiredService<NodeConfig>(), config["CommonProps:AppName"], config["JalviMexAutomate:VelsatoSyncEnabled"], allowed);
             return AsyncVoid.Run(() => timer.GetScheduleStatus(null));
         }
 
@@ -124,6 +125,21 @@ namespace Tests
             await Tick(host, 5);
             Assert.Equal("In Progress", (await RunAgain(host, "s1", schedule.ScheduleId)).LastRunStatus);
             Assert.Empty(NodeService.NodeQueuedCall);
+        }
+
+        [Fact]
+        public async Task FailuresInATickAreLoggedAndTheJobsBehindAFailedOneStillStart()
+        {
+            using var host = Start();
+            // A tick whose libraries cannot be asked ends without throwing out of the timer.
+            await Tick(host, 5, new NodeConfig { LibraryPath = "/missing/{0}/{1}" });
+
+            NodeService.NodeQueuedCall.Enqueue(new NodeFunctionCallInfo { Command = "runSyncTask", libraryPath = "/missing/nodeSync.js", input = "{\"ScheduleId\":\"broken\"}" });
+            await RunSync(host, "s1");
+            await Tick(host, 5);
+
+            Assert.NotNull((await Running(host))["s1"]);
+            Assert.Contains("broken", Assert.Single(NodeService.NodeQueuedCall).input);
         }
 
         // Lets a test await an async void method: the method's continuations run on this

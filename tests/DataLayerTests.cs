@@ -176,6 +176,11 @@ namespace Tests
             Assert.Null(_v1.GetFileManifestDetail("none", _db));
         }
 
+        private class ScheduleWithUnknownColumn : ScheduleWrapper
+        {
+            public string NoSuchColumn { get; set; }
+        }
+
         [Fact]
         public async Task SchedulesAreAddedUpdatedAndRemovedWithTheRunningScheduler()
         {
@@ -194,6 +199,11 @@ namespace Tests
                 string other = (await DBManagerV2.AddScheduleInDB(new ScheduleWrapper { Title = "t3", Schedule = "0 0 * * *" }, scheduler, null, null, _log)).ScheduleId;
 
                 Assert.Null(await _v1.UpdateScheduleInDB(new ScheduleWrapper { ScheduleId = "missing", Schedule = "* * * * *" }, scheduler, null, null, _log));
+                // An update the database refuses gives null from both managers.
+                var refused = new ScheduleWithUnknownColumn { ScheduleId = added.ScheduleId, Title = "t4", Schedule = "* * * * *" };
+                Assert.Null(await _v1.UpdateScheduleInDB(refused, scheduler, null, null, _log, true));
+                Assert.Null(await DBManagerV2.UpdateScheduleInDB(refused, scheduler, null, null, _log, true));
+                Assert.Equal("t2", DBManagerV2.GetSchedule(added.ScheduleId).Title);
                 Assert.Equal(2, DBManager.GetAllDataFromDB(_common.ScheduleTableName).Count);
 
                 new DBManagerV2().RemoveSchedule(added.ScheduleId);

@@ -145,6 +145,27 @@ namespace Tests
         }
 
         [Fact]
+        public async Task EightBitMailIsCopiedByteForByte()
+        {
+            File.WriteAllBytes(Path.Combine(Inbox(Source), "utf8.eml"), System.Text.Encoding.UTF8.GetBytes("Subject: Caf\u00e9\r\n\r\nGr\u00fc\u00dfe https://old.sharepoint.com/sites/team/x\r\n"));
+
+            await Run(Input("Migrate"));
+
+            Assert.Equal("Subject: Caf\u00e9\r\n\r\nGr\u00fc\u00dfe https://new.sharepoint.com/sites/team/x\r\n", Assert.Single(TargetMails()));
+        }
+
+        [Fact]
+        public async Task RunThatFailsInTheBackgroundIsReportedAsFailed()
+        {
+            PSRunSpace.statusMessage = new MigrationView();
+            Assert.Equal("InProgress", (await _runSpace.GroupMailMigration(Input("Rerun", new { migrationResult = new { ActionLastRunTime = "not a time" } }))).Message);
+            for (int i = 0; i < 1000 && _runSpace.GetStatus().Status != "Failed"; i++)
+                Thread.Sleep(10);
+            Assert.Equal("Failed", _runSpace.GetStatus().Status);
+            Assert.StartsWith("Failed-", _runSpace.GetStatus().Message);
+        }
+
+        [Fact]
         public async Task StopMigrationStopsBeforeTheNextItem()
         {
             Mail("a", DateTime.UtcNow.AddHours(-1));

@@ -53,6 +53,16 @@ namespace Tests
         }
 
         [Fact]
+        public async Task AnonymousAddIsRefusedUnlessAnonymousAccessIsAllowed()
+        {
+            using var host = new ProgramHost();
+            var refused = await host.CreateClient().PostAsync("/Scheduler/AddScheduleAnonymous", Json(new { ScheduleId = "anon", Schedule = "* * * * *", ActionName = "sum", Input = "[1]" }));
+            Assert.False(refused.IsSuccessStatusCode);
+            Assert.Equal("unauthorized", (string)JObject.Parse(await refused.Content.ReadAsStringAsync())["message"]);
+            Assert.Empty(DBManagerV2.GetAllSchedules());
+        }
+
+        [Fact]
         public async Task DueNodeSchedulesRunWithoutRequestAndWriteTheirResult()
         {
             string due = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow.AddMinutes(-2));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -26,13 +27,20 @@ namespace Tests
         [Fact]
         public async Task HttpsStartServesWithTheCertificateFoundByThumbprint()
         {
-            using var rsa = RSA.Create(2048);
-            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            using var certificate = X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable);
+            // Two certificates in the store: the one named by thumbprint is the one the store lists
+            // second, so taking the first certificate would serve the other.
+            var added = new List<X509Certificate2>();
             using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            store.Add(certificate);
+            for (int i = 0; i < 2; i++)
+            {
+                using var rsa = RSA.Create(2048);
+                var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using var selfSigned = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                added.Add(X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.Exportable));
+                store.Add(added[i]);
+            }
+            var certificate = added.First(c => c.Thumbprint != store.Certificates[0].Thumbprint);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -63,7 +71,7 @@ namespace Tests
             finally
             {
                 program.Kill(true);
-                store.Remove(certificate);
+                added.ForEach(store.Remove);
                 Directory.Delete(Path.GetDirectoryName(contentRoot), true);
             }
         }

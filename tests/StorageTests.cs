@@ -71,6 +71,38 @@ namespace Tests
         }
 
         [Fact]
+        public async Task TablesOfManyRowsAreReadWholeAndDeletedInBatchesOfAHundred()
+        {
+            var t = NewName();
+            // 1001 rows in "items" (more than one segment), 150 in "small" (more than one batch).
+            var rows = Enumerable.Range(0, 1151).Select(i => new Microsoft.WindowsAzure.Storage.Table.DynamicTableEntity(i <= 1000 ? "items" : "small", i.ToString("D4")));
+            foreach (var batch in rows.GroupBy(r => r.PartitionKey).SelectMany(p => p.Chunk(100)))
+            {
+                var insert = new Microsoft.WindowsAzure.Storage.Table.TableBatchOperation();
+                foreach (var row in batch)
+                    insert.Insert(row);
+                await CloudStorage.GetCloudTable(t).ExecuteBatchAsync(insert);
+            }
+            Assert.Equal(1001, (await GingerTable.GetAllFromPartition<Item>(t, "items")).Count);
+
+            await GingerTable.DeleteAllForPartition(t, "small");
+            Assert.Empty(await GingerTable.GetAllFromPartition<Item>(t, "small"));
+        }
+
+        [Fact]
+        public async Task TablesAndQueuesAreCreatedAndDeletedBeforeTheCallReturns()
+        {
+            var table = CloudStorage.CreateCloudTable(NewName());
+            Assert.True(await table.ExistsAsync());
+            CloudStorage.DeleteTable(table.Name);
+            Assert.False(await table.ExistsAsync());
+            var queue = CloudStorage.GetCloudQueue(NewName());
+            Assert.True(await queue.ExistsAsync());
+            CloudStorage.DeleteQueue(queue.Name);
+            Assert.False(await queue.ExistsAsync());
+        }
+
+        [Fact]
         public async Task BlobIsWrittenAndRead()
         {
             var container = await CloudStorage.GetCloudBlob("C" + Guid.NewGuid().ToString("N"));
@@ -111,9 +143,10 @@ namespace Tests
         [InlineData(1, false)]
         [InlineData(62, true)]
         [InlineData(null, true)]
+        [InlineData(-1, true)] // both times empty strings
         public void CheckoutMessageSyncsFromTwoDaysBackUnlessCheckedOutRecently(int? daysAgo, bool fromTwoDaysBack)
         {
-            var subscription = new SPSubscription { ListId = "L1", lastCheckOutTime = daysAgo == null ? null : DateTime.UtcNow.AddDays(-daysAgo.Value).ToString(), SpNotifiedTime = DateTime.UtcNow.ToString() };
+            var subscription = new SPSubscription { ListId = "L1", lastCheckOutTime = daysAgo == null ? null : daysAgo < 0 ? "" : DateTime.UtcNow.AddDays(-daysAgo.Value).ToString(), SpNotifiedTime = daysAgo < 0 ? "" : DateTime.UtcNow.ToString() };
 
             var message = new QueueService(Dev, null).CheckoutQueueCheck(subscription, "webhook");
 

@@ -89,8 +89,8 @@ namespace Tests
         [InlineData(null, 0, true, "Running")]
         [InlineData("Completed", 0, true, "Running")]
         [InlineData("Running", 1, false, "Running")]
-        [InlineData("Running", 61, true, "Unknown")]
-        [InlineData("Running", -1, true, "Unknown")]
+        [InlineData("Running", 61, true, "Running")]
+        [InlineData("Running", -1, true, "Running")]
         public async Task CheckRunStatusForkeyLetsARunStartUnlessAnotherRanLessThanAnHourAgo(string status, int minutesAgo, bool mayRun, string after)
         {
             var (s, svc, client) = await CosmosStore.CreateAsync();
@@ -105,6 +105,22 @@ namespace Tests
             Assert.Equal(after, key.Status);
             await (Task)svc.DeleteRunningKey("k", key._self);
             Assert.Null(await svc.GetRunningKeyStatus("k"));
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("Completed")]
+        public async Task OfTwoCallersCheckingAtOnceOnlyOneMayRun(string status)
+        {
+            var (s, svc, client) = await CosmosStore.CreateAsync();
+            if (status != null)
+                await client.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(s.DatabaseId, s.RunningQueueCollectionID), new RunningKeyStatus { id = "k", Key = "k", Type = "t", Status = status });
+            Assert.Single(await Task.WhenAll(svc.CheckRunStatusForkey("k", "t"), svc.CheckRunStatusForkey("k", "t")), mayRun => mayRun);
+
+            // A replace from a copy read before another caller's replace is refused.
+            var stale = await svc.GetRunningKeyStatus("k");
+            Assert.NotNull(await svc.UpdateRunningKeyStatus(await svc.GetRunningKeyStatus("k")));
+            Assert.Null(await svc.UpdateRunningKeyStatus(stale));
         }
 
         [Fact]

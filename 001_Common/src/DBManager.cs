@@ -658,9 +658,9 @@ namespace Common
             try
             {
                 log.Info("Update schedule in DB " + Schedule.ScheduleId);
-                // UpdateScheduleV2 contains no await, so it runs to completion before this call
-                // returns. The row is therefore updated before the task is re-registered.
-                this.UpdateScheduleV2(Schedule.ScheduleId, Schedule);
+                // The update is awaited, so the row is updated before the task is re-registered and
+                // a failed update returns null.
+                await this.UpdateScheduleV2(Schedule.ScheduleId, Schedule);
 
                 // When FromLib is true, only the row is updated and no scheduling task is added.
                 if (!FromLib)

@@ -520,8 +520,8 @@ namespace Common
             try
             {
                 log.Info("Update schedule in DB " + Schedule.ScheduleId);
-                // The returned Task is not awaited.
-                UpdateScheduleV2(Schedule.ScheduleId, Schedule);
+                // The update is awaited, so a failed update returns null.
+                await UpdateScheduleV2(Schedule.ScheduleId, Schedule);
                 if (!FromLib) { 
                     var myTask = new TaskScheduling(nodeServices, _nodeConfig, Schedule.ScheduleId, configuration, log, _SqlSettings);
                     schedulerService.AddScheduleTask(myTask);

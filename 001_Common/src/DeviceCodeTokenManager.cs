@@ -59,15 +59,15 @@ namespace Common
         }
 
         /// <summary>
-        /// Uses the v2 endpoint, which takes a scope instead of a resource. Like the v1 call, it
-        /// throws on any non-success reply.
+        /// Uses the v2 endpoint, which takes a scope instead of a resource and the device code
+        /// under the standard grant type. Like the v1 call, it throws on any non-success reply.
         /// </summary>
         public async Task<AuthResult> AcquireTokenByDeviceCodeAsyncV2(DeviceCodeInfo device_code, string clientId, string scope, string authority)
         {
             AuthResult result = null;
             using (var client = new HttpClient())
             {
-                var content = new StringContent($"client_id={clientId}&grant_type=device_code&code={device_code.DeviceCode}&scope={scope}", Encoding.UTF8, "application/x-www-form-urlencoded");
+                var content = new StringContent($"client_id={clientId}&grant_type=urn:ietf:params:oauth:grant-type:device_code&device_code={device_code.DeviceCode}&scope={scope}", Encoding.UTF8, "application/x-www-form-urlencoded");
                 using (var resp = await client.PostAsync($"{authority}oauth2/v2.0/token", content))
                 {
                     if (resp.IsSuccessStatusCode)

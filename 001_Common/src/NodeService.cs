@@ -56,10 +56,12 @@ namespace Common
 						// A duplicate is matched on the exact input string. A repeat request still
 						// returns "Queued", so callers cannot tell a new entry from an existing
 						// one.
-						var exist = NodeQueuedCall.Where(a => a != null && a.input == _input).FirstOrDefault();
-						if (exist == null)
+						// The check and the enqueue hold the queue's lock together, so two requests
+						// cannot both queue the same input.
+						lock (NodeQueuedCall)
 						{
-							lock (NodeQueuedCall)
+							var exist = NodeQueuedCall.Where(a => a != null && a.input == _input).FirstOrDefault();
+							if (exist == null)
 							{
 								var que = new NodeFunctionCallInfo()
 								{
@@ -73,10 +75,10 @@ namespace Common
 									QueuedTime = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow)
 								};
 								NodeQueuedCall.Enqueue(que);
+								return "Queued";
 							}
 							return "Queued";
 						}
-						return "Queued";
 					}
 					return "In Progress";
 				}

@@ -18,6 +18,7 @@ namespace Common
 {
     public class TokenManager
     {
+        private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(TokenManager));
         private ConfigPath _configPath;
         private SharepointSyncInfo _sharepointSyncInfo;
         private TokenAuthOptions _tokenOptions;
@@ -48,12 +49,12 @@ namespace Common
             string clientSecret
          )
         {
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var content = new StringContent(
             "grant_type=urn:ietf:params:oauth:grant-type:jwt-bearer" +
             "&" + "client_id=" + clientId +
-            "&" + "client_secret=" + clientSecret +
-            "&" + "assertion=" + token +
+            "&" + "client_secret=" + Uri.EscapeDataString(clientSecret) +
+            "&" + "assertion=" + Uri.EscapeDataString(token) +
             "&" + "requested_token_use=" + "on_behalf_of" +
             "&" + "scope=" + "https%3A%2F%2Fgraph.microsoft.com%2F.default%20offline_access%20openid"
               , Encoding.UTF8, "application/x-www-form-urlencoded");
@@ -147,7 +148,7 @@ namespace Common
             }
             catch (Exception ex)
             {
-
+                log.Error(ex);
                 return null;
             }
 
@@ -155,7 +156,7 @@ namespace Common
 
         public async Task<AuthResult> AcquireTokenWithRefreshTokenAsync(string refresh_token, string resource, string clientId)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             var content = new StringContent(
             "resource=" + resource +
             "&" + "client_id=" + clientId +
@@ -178,14 +179,14 @@ namespace Common
 
         public async Task<AuthResult> AcquireTokenWithRefreshTokenV2Async(string refresh_token, string resource, string clientId, string clientSecret)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             var content = new StringContent(
             "grant_type=refresh_token" +
             "&" + "response_type=" + "id_token" +
             "&" + "client_id=" + clientId +
-            "&" + "client_secret=" + clientSecret +
+            "&" + "client_secret=" + Uri.EscapeDataString(clientSecret) +
             "&" + "scope=" + resource + "%2Fuser.read" +
-            "&" + "refresh_token=" + refresh_token
+            "&" + "refresh_token=" + Uri.EscapeDataString(refresh_token)
             , Encoding.UTF8, "application/x-www-form-urlencoded");
             var request = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
             using (var resp = await client.PostAsync(request, content))
@@ -215,6 +216,7 @@ namespace Common
             }
             catch (Exception ex)
             {
+                log.Error(ex);
                 return null;
             }
         }
@@ -389,6 +391,7 @@ namespace Common
             }
             catch (Exception ex)
             {
+                log.Error(ex);
                 return null;
             }
         }

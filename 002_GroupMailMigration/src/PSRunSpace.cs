@@ -49,8 +49,8 @@ namespace GroupMailMigration
         public string SetExecutionPolicy()
         {
             // Setup the runspace for this shell.
-            var rs = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace();
-            // The runspace is opened and left open after the pipeline is disposed.
+            using var rs = System.Management.Automation.Runspaces.RunspaceFactory.CreateRunspace();
+            // The runspace is opened here and closed when the method returns.
             rs.Open();
 
             // Construct a PowerShell command and run it in the session...
@@ -90,16 +90,17 @@ namespace GroupMailMigration
                 if (mailInfo.action == "Migrate" || mailInfo.action == "Rerun")
                 {
                     // The migration runs on its own thread and this call returns "InProgress" at
-                    // once. Progress is read afterwards through GetStatus.
+                    // once. Progress is read afterwards through GetStatus, which shows a failed run
+                    // as "Failed".
                     Thread oThread = new Thread(delegate () {
-                        Migrate(mailInfo, SourceService, SourceInbox, TargetService, TargetInbox); 
+                        RunInBackground(Migrate(mailInfo, SourceService, SourceInbox, TargetService, TargetInbox));
                     });
                     oThread.Start();
                 }
                 else
                 {
                     Thread oThread = new Thread(delegate () {
-                        ReMigrate(mailInfo, SourceService, SourceInbox, TargetService, TargetInbox);
+                        RunInBackground(ReMigrate(mailInfo, SourceService, SourceInbox, TargetService, TargetInbox));
                     });
                     oThread.Start();
                 }
@@ -113,6 +114,20 @@ namespace GroupMailMigration
                 response.Message = "Failed-" + ex.Message; ;
             }
             return response;
+        }
+
+        private static void RunInBackground(Task migration)
+        {
+            try
+            {
+                migration.GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+                statusMessage.Status = "Failed";
+                statusMessage.Message = "Failed-" + ex.Message;
+            }
         }
 
         public async Task Migrate(ExportImportInfo info, ExchangeService SourceService, Folder SourceInbox,
@@ -133,9 +148,9 @@ namespace GroupMailMigration
                 {
                     // Rerun picks up only mail received from the last run time, truncated to whole
                     // seconds in UTC, up to now. An unparsable ActionLastRunTime throws here and
-                    // ends the background thread.
+                    // the run is marked Failed.
                     DateTime lastrun = DateTime.Parse(info.migrationResult.ActionLastRunTime).ToUniversalTime();
-                    DateTime date = new DateTime(lastrun.Year, lastrun.Month, lastrun.Day, lastrun.Hour, lastrun.Minute, lastrun.Second);
+                    DateTime date = new DateTime(lastrun.Year, lastrun.Month, lastrun.Day, lastrun.Hour, lastrun.Minute, lastrun.Second, DateTimeKind.Utc);
                     SearchFilter searchStart = new SearchFilter.IsGreaterThanOrEqualTo(ItemSchema.DateTimeReceived, date);
                     SearchFilter searchToday = new SearchFilter.IsLessThan(ItemSchema.DateTimeReceived, DateTime.Now);
                     SearchFilter sfCollection = new SearchFilter.SearchFilterCollection(LogicalOperator.And, searchStart, searchToday);
@@ -389,15 +404,15 @@ namespace GroupMailMigration
                 PropertySet MailBag = new PropertySet(ItemSchema.MimeContent);
                 EmailMessage email = EmailMessage.Bind(SourceService, itemId, MailBag);
 
-                // The MIME body is decoded and re-encoded as ASCII, so bytes outside 0–127 become
-                // '?' in the copy.
-                string MailMimeMsg = Encoding.ASCII.GetString(email.MimeContent.Content);
+                // The MIME body is decoded and re-encoded as Latin-1, which maps every byte to one
+                // character and back, so 8-bit content is copied unchanged.
+                string MailMimeMsg = Encoding.Latin1.GetString(email.MimeContent.Content);
                 MailMimeMsg = MailMimeMsg.Replace(importInfo.sourceSiteUrl, importInfo.targetSiteUrl);
                 string sourceSiteUrl = WebUtility.UrlEncode(importInfo.sourceSiteUrl).ToLower();
                 string targetSiteUrl = WebUtility.UrlEncode(importInfo.targetSiteUrl).ToLower();
                 MailMimeMsg = MailMimeMsg.Replace(sourceSiteUrl, targetSiteUrl);
 
-                byte[] MailContent = Encoding.ASCII.GetBytes(MailMimeMsg);
+                byte[] MailContent = Encoding.Latin1.GetBytes(MailMimeMsg);
 
                 EmailMessage eItem = new EmailMessage(TargetService);
                 eItem.MimeContent = new MimeContent("us-ascii", MailContent);

@@ -21,6 +21,11 @@ namespace DravaRex
     {
         private ILogger _logger;
 
+        /// <summary>
+        /// The start script's container; disposed on stop, which ends its Node process.
+        /// </summary>
+        private ServiceProvider _startServiceProvider;
+
         public CustomWebHostService(IWebHost host) : base(host)
         {
             _logger = host.Services
@@ -57,8 +62,8 @@ namespace DravaRex
                         // off.
                         options.TimeoutMS = -1;
                     });
-                    var serviceProvider = services.BuildServiceProvider();
-                    var nodeService = serviceProvider.GetRequiredService<INodeJSService>();
+                    _startServiceProvider = services.BuildServiceProvider();
+                    var nodeService = _startServiceProvider.GetRequiredService<INodeJSService>();
                     _logger.LogInformation(serviceOptions.libraryPath);
                     _logger.LogInformation(serviceOptions.StartFunction);
                     var svc = new NodeService(serviceOptions.StartFunction, nodeService, serviceOptions.libraryPath, string.Empty, null);
@@ -137,6 +142,7 @@ namespace DravaRex
                 }
             }
 
+            _startServiceProvider?.Dispose();
             _logger.LogInformation("OnStopping method called.");
             // The base call comes last, so the stop script runs before the host begins shutting
             // down.

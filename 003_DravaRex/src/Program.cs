@@ -54,7 +54,7 @@ namespace DravaRex
 
                     // Load certificate in profile store and Setting up Kestrel  (for KestrelWindowService)
                     var certificateFromThumpPrint = GetCertificateByThumbPrint(AppSetting.GetSection("CommonProps:HttpsCertificateConfig:ThumbPrint")?.Value, httpsCertificateStoreLocation);
-                    certificate = GetCertificate(certificateFromThumpPrint.FriendlyName, httpsCertificateStoreName, httpsCertificateStoreLocation);
+                    certificate = GetCertificate(certificateFromThumpPrint.Thumbprint, httpsCertificateStoreName, httpsCertificateStoreLocation);
                     var pfx = new X509Certificate2(certificate);
 
                     // "--console" is removed so it does not reach the host's command-line
@@ -132,11 +132,10 @@ namespace DravaRex
 
         private static X509Certificate2 GetCertificate(string certificateName, StoreName storeName, StoreLocation storeLocation)
         {
-            var store = new X509Store(storeName, storeLocation);
+            using var store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
-            // Takes the first certificate whose friendly name contains the given text. The match
-            // is case-sensitive.
-            var x509Certificate2 = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x509 => x509.FriendlyName.Contains(certificateName));
+            // Takes the certificate with the thumbprint of the one found by thumbprint.
+            var x509Certificate2 = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x509 => x509.Thumbprint == certificateName);
             if (x509Certificate2 == null)
             {
                 throw new ApplicationException(

@@ -58,7 +58,8 @@ namespace DravaRex
             try
             {
                 XmlDocument xmlConfig = new XmlDocument();
-                xmlConfig.Load(File.OpenRead("log4net.config"));
+                using (var log4netConfig = File.OpenRead("log4net.config"))
+                    xmlConfig.Load(log4netConfig);
                 ILoggerRepository LoggerRepository = log4net.LogManager.CreateRepository(Assembly.GetEntryAssembly(), typeof(Hierarchy));
                 log4net.Config.XmlConfigurator.Configure(LoggerRepository, xmlConfig["log4net"]);
                 log4net.LogManager.GetRepository().Threshold = log4net.Core.Level.Error;
@@ -291,6 +292,7 @@ namespace DravaRex
                 .AddJwtBearer("AzureW365AuthenticationScheme", jwtOptions =>
                 {
                     jwtOptions.Authority = azureAdOptions.Authority;
+                    jwtOptions.Audience = azureAdOptions.ClientId;
 
                     jwtOptions.MetadataAddress = @"https://login.microsoftonline.com/common/v2.0/.well-known/openid-configuration";
                     jwtOptions.TokenValidationParameters = new TokenValidationParameters

@@ -1,6 +1,7 @@
 // Stand-in for the Azure AD sign-in service (login.microsoftonline.com) at an authority whose
 // address the caller is given: the device-code endpoint (v2.0), and the token endpoints (v1 and
-// v2.0) for the device_code and refresh_token grants. It runs in-process on 127.0.0.1 with a free
+// v2.0) for the device-code and refresh_token grants (v1: grant_type device_code with code; v2.0:
+// grant_type urn:ietf:params:oauth:grant-type:device_code with device_code). It runs in-process on 127.0.0.1 with a free
 // port. A device code stays pending (authorization_pending) until SignIn marks its user code as
 // signed in by a user, as entering the code at the verification page does; then it is redeemed
 // once for an access, refresh and id token. Refresh tokens give new access tokens to the client
@@ -97,10 +98,15 @@ namespace Stubs.AzureAdSignIn
             bool v2 = ctx.Request.Path.Value.Contains("/v2.0/");
             string clientId = form["client_id"], resource = form["resource"], scope = form["scope"];
             string upn;
-            switch ((string)form["grant_type"])
+            string grantType = form["grant_type"];
+            if (grantType == (v2 ? "urn:ietf:params:oauth:grant-type:device_code" : "device_code"))
+                grantType = "device_code";
+            else if (grantType == "device_code" || grantType == "urn:ietf:params:oauth:grant-type:device_code")
+                grantType = null;
+            switch (grantType)
             {
                 case "device_code":
-                    if (!_deviceGrants.TryGetValue((string)form["code"] ?? string.Empty, out var grant) || grant.ClientId != clientId)
+                    if (!_deviceGrants.TryGetValue((string)form[v2 ? "device_code" : "code"] ?? string.Empty, out var grant) || grant.ClientId != clientId)
                     {
                         await Error(ctx, "bad_verification_code", "The device code is not known for this client");
                         return;

@@ -17,7 +17,7 @@ using Amazon.SimpleEmail.Model;
 
 namespace Amazon.SimpleEmail
 {
-    public class AmazonSimpleEmailServiceClient
+    public class AmazonSimpleEmailServiceClient : IDisposable
     {
         public const string OutboxVariable = "SES_OUTBOX_DIR";
 
@@ -28,6 +28,11 @@ namespace Amazon.SimpleEmail
         {
             _credentials = credentials;
             _region = region;
+        }
+
+        /// <summary>Nothing is held open: each send writes its file and closes it.</summary>
+        public void Dispose()
+        {
         }
 
         public Task<SendEmailResponse> SendEmailAsync(SendEmailRequest request, CancellationToken cancellationToken = default)

@@ -44,64 +44,78 @@ namespace Common.CSharpTimer
 
         public async void GetScheduleStatus(Object stateInfo)
         {
-            Console.WriteLine("test");
-            AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
-            JObject RunningSchedules = new JObject();
-            // The first engine is queried only when the flag is exactly "true"; otherwise the
-            // running count comes from the second engine alone.
-            if (_VelsatoEnabled != null && _VelsatoEnabled == "true")
+            try
             {
-                var libraryPath = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.powerbiSyncLib, "index.js"));
-                var result = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath).DoExecute(false);
-                RunningSchedules = JsonConvert.DeserializeObject<JObject>((string)result);
-            }
-            var libraryPath1 = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.plannerSyncLib, "nodeSync.js"));
-            var result1 = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath1).DoExecute(false);
-            JObject Schedule = JsonConvert.DeserializeObject<JObject>((string)result1);
-            // Running jobs are counted as top-level keys after merging, so a key reported by both
-            // engines counts once.
-            RunningSchedules.Merge(Schedule);
-            log.Info("Running Schedules Count - " + RunningSchedules.Count);
-            log.Info("Queued Schedules Count - " + NodeService.NodeQueuedCall.Count);
-            //Check no of schedule currently running and allowed count
-            if (RunningSchedules.Count < _SchdeuleAllowed && NodeService.NodeQueuedCall.Count > 0 )
-            {
-                // Example: 5 allowed, 3 running and 1 queued gives 2 free slots but only 1
-                // iteration.
-                int freeScheduleSlot = _SchdeuleAllowed - RunningSchedules.Count;
-                int noOfIteration = freeScheduleSlot;
-                if (freeScheduleSlot > (NodeService.NodeQueuedCall.Count))
+                Console.WriteLine("test");
+                AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
+                JObject RunningSchedules = new JObject();
+                // The first engine is queried only when the flag is exactly "true"; otherwise the
+                // running count comes from the second engine alone.
+                if (_VelsatoEnabled != null && _VelsatoEnabled == "true")
                 {
-                    noOfIteration = NodeService.NodeQueuedCall.Count;
+                    var libraryPath = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.powerbiSyncLib, "index.js"));
+                    var result = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath).DoExecute(false);
+                    RunningSchedules = JsonConvert.DeserializeObject<JObject>((string)result);
                 }
-                for (int i = 0; i < noOfIteration; i++)
+                var libraryPath1 = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.plannerSyncLib, "nodeSync.js"));
+                var result1 = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath1).DoExecute(false);
+                JObject Schedule = JsonConvert.DeserializeObject<JObject>((string)result1);
+                // Running jobs are counted as top-level keys after merging, so a key reported by both
+                // engines counts once.
+                RunningSchedules.Merge(Schedule);
+                log.Info("Running Schedules Count - " + RunningSchedules.Count);
+                log.Info("Queued Schedules Count - " + NodeService.NodeQueuedCall.Count);
+                //Check no of schedule currently running and allowed count
+                if (RunningSchedules.Count < _SchdeuleAllowed && NodeService.NodeQueuedCall.Count > 0 )
                 {
-                    // Peek leaves the job queued; it is dequeued only after it starts, so a failed
-                    // start keeps it at the head.
-                    var savedObj = NodeService.NodeQueuedCall.Peek();
-                    if (savedObj != null)
+                    // Example: 5 allowed, 3 running and 1 queued gives 2 free slots but only 1
+                    // iteration.
+                    int freeScheduleSlot = _SchdeuleAllowed - RunningSchedules.Count;
+                    int noOfIteration = freeScheduleSlot;
+                    if (freeScheduleSlot > (NodeService.NodeQueuedCall.Count))
                     {
-                        try
+                        noOfIteration = NodeService.NodeQueuedCall.Count;
+                    }
+                    for (int i = 0; i < noOfIteration; i++)
+                    {
+                        // Peek leaves the job queued; it is dequeued only after it starts, so a failed
+                        // start keeps it queued.
+                        var savedObj = NodeService.NodeQueuedCall.Peek();
+                        if (savedObj != null)
                         {
-                             await new NodeService(savedObj.Command, _nodeServices, savedObj.libraryPath, savedObj.input).InitiateNodeFunction(savedObj);
-                            log.Info("Schedule Triggered " + savedObj.input);
-                            lock (NodeService.NodeQueuedCall)
+                            try
                             {
-                                NodeService.NodeQueuedCall.Dequeue();
+                                 await new NodeService(savedObj.Command, _nodeServices, savedObj.libraryPath, savedObj.input).InitiateNodeFunction(savedObj);
+                                log.Info("Schedule Triggered " + savedObj.input);
+                                lock (NodeService.NodeQueuedCall)
+                                {
+                                    NodeService.NodeQueuedCall.Dequeue();
+                                    continue;
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                log.Fatal(e);
+                                // The job goes to the back of the queue, so the jobs behind it
+                                // still start; it is tried again after them.
+                                lock (NodeService.NodeQueuedCall)
+                                {
+                                    NodeService.NodeQueuedCall.Enqueue(NodeService.NodeQueuedCall.Dequeue());
+                                }
                                 continue;
                             }
                         }
-                        catch (Exception e)
-                        {
-                            log.Fatal(e);
-                            continue;
-                        }
                     }
                 }
+                else
+                {
+                    log.Info("No other schedule triggered");
+                }
             }
-            else
+            catch (Exception e)
             {
-                log.Info("No other schedule triggered");
+                // A failed tick is logged; the timer keeps running and tries again next minute.
+                log.Fatal(e);
             }
         }
     }

@@ -109,7 +109,7 @@ namespace Common.Modals
     public class Organization
     {
         public string id { get; set; }
-        public DateTime deletedDateTime { get; set; }
+        public DateTime? deletedDateTime { get; set; }
         public string[] businessPhones { get; set; }
         public string city { get; set; }
         public string country { get; set; }
@@ -117,7 +117,7 @@ namespace Common.Modals
         public DateTime createdDateTime { get; set; }
         public string displayName { get; set; }
         public string[] marketingNotificationEmails { get; set; }
-        public DateTime onPremisesLastSyncDateTime { get; set; }
+        public DateTime? onPremisesLastSyncDateTime { get; set; }
         public string onPremisesSyncEnabled { get; set; }
         public string postalCode { get; set; }
         public string preferredLanguage { get; set; }

@@ -206,6 +206,7 @@ namespace Common.Modals
         public string Status { get; set; }
         public string LastUpdatedTime { get; set; }
         public string _self { get; set; }
+        public string _etag { get; set; }
     }
     public class InviteMailInfo
     {

@@ -68,18 +68,26 @@ namespace Common.Scheduler
             }
         }
 
+        /// <summary>
+        /// Requests add and remove schedules while the loop reads them, so every access to the
+        /// lists holds the lock on _scheduledTasks.
+        /// </summary>
         public void AddScheduleTask(IScheduledTask task)
         {
-            RemoveIfExists(task.ScheduleId);
-            _taskQueue.Add(task);
-            // This re-inits every queued task, not just the new one, so all next run times are
-            // recomputed from now.
-            InitScheduledTasks(_taskQueue, DateTime.UtcNow, false);
+            lock (_scheduledTasks)
+            {
+                RemoveIfExists(task.ScheduleId);
+                _taskQueue.Add(task);
+                // This re-inits every queued task, not just the new one, so all next run times are
+                // recomputed from now.
+                InitScheduledTasks(_taskQueue, DateTime.UtcNow, false);
+            }
         }
 
         public void RemoveScheduleTask(string scheduleId)
         {
-            RemoveIfExists(scheduleId);
+            lock (_scheduledTasks)
+                RemoveIfExists(scheduleId);
         }
 
         private void RemoveIfExists(string scheduleId)
@@ -108,9 +116,11 @@ namespace Common.Scheduler
                 var taskFactory = new TaskFactory(TaskScheduler.Current);
                 var referenceTime = DateTime.UtcNow;
 
-                // ToList takes a snapshot, so adding or removing schedules while the loop runs
-                // does not break the enumeration.
-                var tasksThatShouldRun = _scheduledTasks.Where(t => t.ShouldRun(referenceTime)).ToList();
+                // ToList takes a snapshot under the lock, so adding or removing schedules while the
+                // loop runs does not break the enumeration.
+                List<SchedulerTaskWrapper> tasksThatShouldRun;
+                lock (_scheduledTasks)
+                    tasksThatShouldRun = _scheduledTasks.Where(t => t.ShouldRun(referenceTime)).ToList();
                 foreach (var taskThatShouldRun in tasksThatShouldRun)
                 {
                     // This advances the schedule before the job starts, so the NextRunTime passed
@@ -162,7 +172,9 @@ namespace Common.Scheduler
             {
                 var schdleThatShouldRun = DBManagerV2.GetScheduleByKey(key);
                 log.Info("Running scheduler Id " + schdleThatShouldRun.ScheduleId);
-                var taskThatShouldRun = _scheduledTasks.Find(t => t.ScheduleId == schdleThatShouldRun.ScheduleId);
+                SchedulerTaskWrapper taskThatShouldRun;
+                lock (_scheduledTasks)
+                    taskThatShouldRun = _scheduledTasks.Find(t => t.ScheduleId == schdleThatShouldRun.ScheduleId);
                 // A manual run does not call Increment, so the cron slot stays the same. Only
                 // LastRunTime is saved.
                 var retData = await taskThatShouldRun.Task.ExecuteAsync(taskThatShouldRun.ScheduleId, taskThatShouldRun.NextRunTime, syncTimeInterval, true);

@@ -59,10 +59,9 @@ namespace Common.Service
             // The sync window is decided from the last check-out time compared with one month ago.
             var timenow = DateTime.UtcNow;
             var timenowMinus1month = timenow.AddMonths(-1);
-            // Convert.ToDateTime returns DateTime.MinValue for null, so a missing time compares as
-            // very old.
-            var lastCheckOutTime = Convert.ToDateTime(subscription.lastCheckOutTime);
-            var spNotifiedTime = Convert.ToDateTime(subscription.SpNotifiedTime);
+            // A missing or empty time is taken as DateTime.MinValue, so it compares as very old.
+            var lastCheckOutTime = string.IsNullOrEmpty(subscription.lastCheckOutTime) ? DateTime.MinValue : Convert.ToDateTime(subscription.lastCheckOutTime);
+            var spNotifiedTime = string.IsNullOrEmpty(subscription.SpNotifiedTime) ? DateTime.MinValue : Convert.ToDateTime(subscription.SpNotifiedTime);
 
             queueMessage queueMessage = new queueMessage();
             queueMessage.listId = subscription.ListId;

@@ -33,7 +33,7 @@ namespace Common.Service
         /// </summary>
         public async Task<object> CreateConfigDatabase()
         {
-            DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+            using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
             var database = await documentClient.CreateDatabaseIfNotExistsAsync(new Database { Id = cosmosDBSettings.DatabaseId });
 
@@ -73,7 +73,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.UserCollectionID), userInfo);
                 // _self is kept so that later replace calls can address this document by link.
@@ -90,7 +90,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // The user name is used as the partition key value, so a document is found only
                 // when its partition key property holds this exact name.
                 var dataResults = (await documentClient.ReadDocumentFeedAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.UserCollectionID), new FeedOptions { PartitionKey = new PartitionKey(userName) }))
@@ -111,7 +111,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 // The replace is addressed by _self, which create fills in. The object passed in
                 // is returned unchanged, not the stored copy.
@@ -137,7 +137,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 // Reads the partition whose key value is this list id and keeps only its first
                 // document. Any further documents in that partition are ignored.
@@ -158,7 +158,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.SPCollectionID), spSubscriptionData);
                 spSubscriptionData._self = createdApplication.Resource.SelfLink;
@@ -174,7 +174,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 await documentClient.ReplaceDocumentAsync(data._self, data);
 
@@ -190,7 +190,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 var query = "SELECT * FROM " + cosmosDBSettings.SPCollectionID;
                 var queryOptions = new FeedOptions { EnableCrossPartitionQuery = true };
                 var filterQuery = documentClient.CreateDocumentQuery(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.SPCollectionID), query, queryOptions).ToList();
@@ -208,7 +208,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " c WHERE c.SubscriptionId = @subscriptionId",
                     new SqlParameterCollection { new SqlParameter("@subscriptionId", subscriptionId) });
@@ -231,7 +231,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " c WHERE c.Mapping = @mapping",
                     new SqlParameterCollection { new SqlParameter("@mapping", Mapping) });
@@ -257,7 +257,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " c WHERE c.TenantId = @tenantId",
                     new SqlParameterCollection { new SqlParameter("@tenantId", tenantId) });
@@ -280,7 +280,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " c WHERE c.SubscriptionOwner = @subOwner",
                     new SqlParameterCollection { new SqlParameter("@subOwner", subOwner) });
@@ -303,7 +303,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // With partial matching, an element of Users matches when its UserId equals the
                 // id, whatever its other properties are.
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " WHERE ARRAY_CONTAINS(" + cosmosDBSettings.SPCollectionID + ".Users , {UserId:@userId},true)",
@@ -323,7 +323,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // An element of InvitationSent matches when its To equals the id. Other properties
                 // of the invitation are ignored.
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.SPCollectionID + " WHERE ARRAY_CONTAINS(" + cosmosDBSettings.SPCollectionID + ".InvitationSent , {To:@userId},true)",
@@ -361,7 +361,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 // Reads the partition whose key value is this task folder id and returns its first
                 // document, or null.
@@ -382,7 +382,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 // UserName is not the partition key, so this query spans partitions and returns
                 // only the first match.
@@ -407,7 +407,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.ToDoCollectionID + " c WHERE c.SubscriptionId = @subscriptionId",
                     new SqlParameterCollection { new SqlParameter("@subscriptionId", subscriptionId) });
@@ -431,7 +431,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 var query = "SELECT * FROM " + cosmosDBSettings.ToDoCollectionID;
                 var queryOptions = new FeedOptions { EnableCrossPartitionQuery = true };
                 var filterQuery = documentClient.CreateDocumentQuery(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.ToDoCollectionID), query, queryOptions).ToList();
@@ -447,7 +447,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.ToDoCollectionID), toDoSubscriptionData);
                 toDoSubscriptionData._self = createdApplication.Resource.SelfLink;
@@ -463,7 +463,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 await documentClient.ReplaceDocumentAsync(data._self, data);
 
@@ -498,7 +498,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // Every call assigns a fresh GUID id, so logging the same run twice stores two
                 // history documents.
                 HistoryLog.id = Guid.NewGuid().ToString();
@@ -516,7 +516,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // ARRAY_CONTAINS with true does a partial match. This query takes the 50 documents
                 // whose Users array holds the id, newest LastRunTime first.
                 var query = new SqlQuerySpec("SELECT * FROM " + cosmosDBSettings.HistoryCollectionID + " WHERE ARRAY_CONTAINS(" + cosmosDBSettings.HistoryCollectionID + ".Users, @userId,true)  " +
@@ -546,7 +546,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 // The document id is set to the key, so the collection holds at most one status
                 // document per key id. A second create for the same key fails, and the catch turns
                 // that into null.
@@ -573,7 +573,7 @@ namespace Common.Service
         {
             try
             {
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
                 var dataResults = (await documentClient.ReadDocumentFeedAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.RunningQueueCollectionID), new FeedOptions { PartitionKey = new PartitionKey(key) }))
                     .ToList();
                 if (dataResults.Count == 0)
@@ -595,11 +595,12 @@ namespace Common.Service
                 // The timestamp is refreshed before the replace, so every update restarts the 60
                 // minute window in CheckRunStatusForkey.
                 data.LastUpdatedTime = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow);
-                DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
+                using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
                 // The replace targets data._self, so data must come from a create or read on this
-                // service that filled _self.
-                await documentClient.ReplaceDocumentAsync(data._self, data);
+                // service that filled _self. It succeeds only while the stored _etag is the one
+                // read, so of two callers that read the same version only the first replaces it.
+                await documentClient.ReplaceDocumentAsync(data._self, data, new Microsoft.Azure.Documents.Client.RequestOptions { AccessCondition = new AccessCondition { Type = AccessConditionType.IfMatch, Condition = data._etag } });
 
                 return data;
             }
@@ -631,8 +632,9 @@ namespace Common.Service
         /// Decides whether the job for this key may start now. It returns true when the caller may
         /// run and false when another run holds the key. A missing key, a status other than
         /// Running, a Running record with no timestamp, and a Running record last touched 60 or
-        /// more minutes ago all return true. Only a Running record touched under 60 minutes ago
-        /// returns false.
+        /// more minutes ago all return true, once the caller has stored the key as Running. A
+        /// Running record touched under 60 minutes ago, or a store that fails because another
+        /// caller stored the key first, returns false.
         /// </summary>
         public async Task<bool> CheckRunStatusForkey(string key, string type)
         {
@@ -648,28 +650,25 @@ namespace Common.Service
                     Status = Constant.RunStatus,
                     Type = type
                 };
-                // The result of the create is not checked, so true is returned even when the
-                // create came back null.
+                // A create that came back null (another caller created the key first) gives false.
                 var result = await CreateRunningKeyStatus(model);
-                return true;
+                return result != null;
             }
             else if (!RunKeyStatus.Status.ToString().Equals(Constant.RunStatus))
             {
                 //Update Status To Running
                 RunKeyStatus.Status = Constant.RunStatus;
                 var result = await UpdateRunningKeyStatus(RunKeyStatus);
-                return true;
+                return result != null;
             }
             else if (RunKeyStatus.Status.ToString().Equals(Constant.RunStatus))
             {
-                // A Running record with no timestamp cannot be aged, so it is set to Unknown and
-                // the caller is allowed to run.
+                // A Running record with no timestamp cannot be aged, so the caller takes it over:
+                // it stays Running with a fresh timestamp.
                 if (RunKeyStatus.LastUpdatedTime == null)
                 {
-                    //Update Status To Unknown
-                    RunKeyStatus.Status = Constant.UnknownStatus;
                     var result = await UpdateRunningKeyStatus(RunKeyStatus);
-                    return true;
+                    return result != null;
                 }
                 else
                 {
@@ -680,14 +679,12 @@ namespace Common.Service
                     var LastDateTime = DateTime.Parse(RunKeyStatus.LastUpdatedTime);
                     var CurrentDateTime = DateTime.Now;
                     TimeSpan diffResult = (CurrentDateTime - LastDateTime);
-                    // A Running record this old is treated as abandoned. It is set to Unknown
-                    // rather than Running, and the caller is still allowed to run.
+                    // A Running record this old is treated as abandoned. The caller takes it over:
+                    // it stays Running with a fresh timestamp, so the next check waits again.
                     if (diffResult.TotalMinutes >= 60)
                     {
-                        //Update Status To Unknown
-                        RunKeyStatus.Status = Constant.UnknownStatus;
                         var result = await UpdateRunningKeyStatus(RunKeyStatus);
-                        return true;
+                        return result != null;
                     }
                     else
                     {

@@ -25,14 +25,14 @@ namespace Common.Storage
         public static CloudTable CreateCloudTable(string tableName)
         {
             var table = GetTableReference(tableName);
-            table.CreateIfNotExistsAsync();
+            table.CreateIfNotExistsAsync().GetAwaiter().GetResult();
             return table;
         }
 
         public static CloudTable DeleteTable(string tableName, bool ifExistcheck=false)
         {
             var table = GetTableReference(tableName);
-            table.DeleteIfExistsAsync();
+            table.DeleteIfExistsAsync().GetAwaiter().GetResult();
             return table;
         }
 
@@ -70,7 +70,7 @@ namespace Common.Storage
         public static CloudQueue GetCloudQueue(string queueName)
         {
             var table = GetQueueReference(queueName);
-            table.CreateIfNotExistsAsync();
+            table.CreateIfNotExistsAsync().GetAwaiter().GetResult();
             return table;
         }
         
@@ -87,7 +87,7 @@ namespace Common.Storage
         public static void DeleteQueue(string queueName)
         {
             var queue = GetQueueReference(queueName);
-            queue.DeleteIfExistsAsync();
+            queue.DeleteIfExistsAsync().GetAwaiter().GetResult();
         }
 
         static CloudQueue GetQueueReference(string queueName)

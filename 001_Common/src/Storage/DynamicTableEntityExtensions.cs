@@ -222,16 +222,21 @@ namespace Common.Storage
         }
 
         /// <summary>
-        /// Reads only the first segment, so a large result set can be cut short.
+        /// Reads every segment, following the continuation token.
         /// </summary>
         public static async Task<List<object>> GetAllForQuery(this GingerTable data, string tableName, string query)
         {
             var retVal = new List<object>();
-            var res = await CloudStorage.GetCloudTable(tableName)
-                .ExecuteQuerySegmentedAsync(new TableQuery().Where(query), null);
+            TableContinuationToken token = null;
+            do
+            {
+                var res = await CloudStorage.GetCloudTable(tableName)
+                    .ExecuteQuerySegmentedAsync(new TableQuery().Where(query), token);
+                token = res.ContinuationToken;
 
-            foreach (var data1 in res)
-                retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), data1));
+                foreach (var data1 in res)
+                    retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), data1));
+            } while (token != null);
             return retVal;
             
 

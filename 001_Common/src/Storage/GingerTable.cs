@@ -83,9 +83,9 @@ namespace Common.Storage
         }
 
         /// <summary>
-        /// Deletes only the first result segment, at most 1000 rows. A batch also allows at most
-        /// 100 operations on one partition, so larger or mixed-partition results make the batch
-        /// call fail.
+        /// Deletes only the first result segment, at most 1000 rows, in batches of at most 100
+        /// operations, as a batch allows. A batch holds one partition, so mixed-partition results
+        /// make the batch call fail.
         /// </summary>
         public static async Task DeleteAllForQuery(string tableName, string query)
         {
@@ -96,6 +96,11 @@ namespace Common.Storage
             foreach (var item in tableQuerySegment)
             {
                 batchOperation.Add(TableOperation.Delete(item));
+                if (batchOperation.Count == 100)
+                {
+                    await CloudStorage.GetCloudTable(tableName).ExecuteBatchAsync(batchOperation);
+                    batchOperation = new TableBatchOperation();
+                }
             }
 
             if (batchOperation.Count > 0)
@@ -126,9 +131,9 @@ namespace Common.Storage
         public static async Task<IEnumerable<T>> GetAllForQuery<T>(string tableName, string partitionKey, string query) where T : GingerTable
         {
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
-            // The caller's query is joined with "and" and no parentheses, so an "or" inside it
-            // binds looser than the partition filter.
-            var queryTableResults = await instanceObject.GetAllForQuery(tableName, $"{TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey)} and {query}");
+            // The caller's query is joined with "and" in parentheses, so an "or" inside it stays
+            // within the partition.
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, $"{TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey)} and ({query})");
             return queryTableResults.Cast<T>();
         }
         #endregion

@@ -39,8 +39,9 @@ namespace Common.utils
                 destination.ToAddresses = new List<string>() { to };
                 if (bcc != null)
                     destination.BccAddresses = bcc;
-                // A new client is built per message, so no connection is reused between sends.
-                var mail = new AmazonSimpleEmailServiceClient(new BasicAWSCredentials(accessKey, secretKey), RegionEndpoint.USEast1);
+                // A new client is built per message and disposed after it, so no connection is
+                // reused between sends.
+                using var mail = new AmazonSimpleEmailServiceClient(new BasicAWSCredentials(accessKey, secretKey), RegionEndpoint.USEast1);
                 sendRequest.Message = message;
                 sendRequest.Destination = destination;
                 var sendEmailResult = await mail.SendEmailAsync(sendRequest);

@@ -110,7 +110,7 @@ namespace Common.WindowServiceActions
             int bufferSize,
             ref int bytesNeeded);
 
-        [DllImport("Advapi32.dll")]
+        [DllImport("Advapi32.dll", SetLastError = true)]
         private static extern IntPtr CreateService(IntPtr SC_HANDLE, string lpSvcName, string lpDisplayName,
       int dwDesiredAccess, int dwServiceType, int dwStartType, int dwErrorControl, string lpPathName,
       string lpLoadOrderGroup, int lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
@@ -159,13 +159,12 @@ namespace Common.WindowServiceActions
 
 
             IntPtr scman = OpenSCManager(".", null, (Int32)SCManagerAccess.GENERIC_ALL);
-            // A null handle means failure. ToInt32 throws OverflowException on 64-bit when the
-            // pointer is larger than int.
-            if (scman.ToInt32() <= 0)
+            // A null handle means failure.
+            if (scman == IntPtr.Zero)
                 throw new Win32Exception();
 
             IntPtr svc = OpenService(scman, ServiceName, (Int32)ServiceAccess.SERVICE_QUERY_CONFIG);
-            if (svc.ToInt32() <= 0)
+            if (svc == IntPtr.Zero)
                 throw new NullReferenceException();
 
 
@@ -179,9 +178,13 @@ namespace Common.WindowServiceActions
 
             // The second call fills a buffer of the reported size. The strings it points to live
             // inside this block, so they must be copied before it is freed.
+            Marshal.FreeCoTaskMem(ptr);
             ptr = Marshal.AllocCoTaskMem(bytesNeeded);
             if (0 == QueryServiceConfig(svc, ptr, bytesNeeded, ref bytesNeeded))
+            {
+                Marshal.FreeCoTaskMem(ptr);
                 throw new Win32Exception();
+            }
 
             queryServiceConfigStruct.binaryPathName = IntPtr.Zero;
             queryServiceConfigStruct.dependencies = IntPtr.Zero;
@@ -203,6 +206,8 @@ namespace Common.WindowServiceActions
             serviceInfo.startType = queryServiceConfigStruct.startType;
             serviceInfo.tagID = queryServiceConfigStruct.tagID;
             Marshal.FreeCoTaskMem(ptr);
+            CloseServiceHandle(svc);
+            CloseServiceHandle(scman);
             return serviceInfo;
         }
 
@@ -218,11 +223,11 @@ namespace Common.WindowServiceActions
 
 
             IntPtr scman = OpenSCManager(serverName, null, (Int32)SCManagerAccess.GENERIC_ALL);
-            if (scman.ToInt32() <= 0)
+            if (scman == IntPtr.Zero)
                 throw new Win32Exception();
 
             IntPtr svc = OpenService(scman, ServiceName, (Int32)ServiceAccess.SERVICE_QUERY_CONFIG);
-            if (svc.ToInt32() <= 0)
+            if (svc == IntPtr.Zero)
                 throw new NullReferenceException();
 
 
@@ -232,9 +237,13 @@ namespace Common.WindowServiceActions
             if (0 == QueryServiceConfig(svc, ptr, 0, ref bytesNeeded) && bytesNeeded == 0)
                 throw new Win32Exception();
 
+            Marshal.FreeCoTaskMem(ptr);
             ptr = Marshal.AllocCoTaskMem(bytesNeeded);
             if (0 == QueryServiceConfig(svc, ptr, bytesNeeded, ref bytesNeeded))
+            {
+                Marshal.FreeCoTaskMem(ptr);
                 throw new Win32Exception();
+            }
 
             queryServiceConfigStruct.binaryPathName = IntPtr.Zero;
             queryServiceConfigStruct.dependencies = IntPtr.Zero;
@@ -254,6 +263,8 @@ namespace Common.WindowServiceActions
             serviceInfo.startType = queryServiceConfigStruct.startType;
             serviceInfo.tagID = queryServiceConfigStruct.tagID;
             Marshal.FreeCoTaskMem(ptr);
+            CloseServiceHandle(svc);
+            CloseServiceHandle(scman);
             return serviceInfo;
         }
 
@@ -325,27 +336,35 @@ namespace Common.WindowServiceActions
             ServiceInfo serviceInfo = GetServiceInfo(ServiceName);
 
             IntPtr scman = OpenSCManager(".", null, (Int32)SCManagerAccess.GENERIC_ALL);
-            if (scman.ToInt32() <= 0)
+            if (scman == IntPtr.Zero)
                 throw new Win32Exception();
 
             IntPtr svc = OpenService(scman, ServiceName, (Int32)ServiceAccess.SERVICE_CHANGE_CONFIG);
-            if (svc.ToInt32() <= 0)
+            if (svc == IntPtr.Zero)
                 throw new Win32Exception();
 
             // ChangeServiceConfig returns zero on failure, and Win32Exception then picks up the
-            // last error.
-            if (ChangeServiceConfig(svc,
-            serviceInfo.serviceType,
-            serviceInfo.startType,
-            serviceInfo.errorControl,
-            serviceInfo.binaryPathName,
-            serviceInfo.loadOrderGroup,
-            IntPtr.Zero,
-            serviceInfo.dependencies,
-            Username,
-            Password,
-            serviceInfo.displayName) == 0)
-                throw new Win32Exception();
+            // last error. Null dependencies leave the service's dependency list as it is.
+            try
+            {
+                if (ChangeServiceConfig(svc,
+                serviceInfo.serviceType,
+                serviceInfo.startType,
+                serviceInfo.errorControl,
+                serviceInfo.binaryPathName,
+                serviceInfo.loadOrderGroup,
+                IntPtr.Zero,
+                null,
+                Username,
+                Password,
+                serviceInfo.displayName) == 0)
+                    throw new Win32Exception();
+            }
+            finally
+            {
+                CloseServiceHandle(svc);
+                CloseServiceHandle(scman);
+            }
         }
         /// <summary>
         /// The type, start and error values are passed back unchanged; null strings leave those
@@ -356,24 +375,32 @@ namespace Common.WindowServiceActions
             ServiceInfo serviceInfo = GetServiceInfo(serviceName);
 
             IntPtr scman = OpenSCManager(".", null, (Int32)SCManagerAccess.GENERIC_ALL);
-            if (scman.ToInt32() <= 0)
+            if (scman == IntPtr.Zero)
                 throw new Win32Exception();
 
             IntPtr svc = OpenService(scman, serviceName, (Int32)ServiceAccess.SERVICE_CHANGE_CONFIG);
-            if (svc.ToInt32() <= 0)
+            if (svc == IntPtr.Zero)
                 throw new Win32Exception();
 
-            if (ChangeServiceConfig(svc,
-            serviceInfo.serviceType,
-            serviceInfo.startType,
-            serviceInfo.errorControl,
-            newExecutablePath,
-            null,
-            IntPtr.Zero,
-            null,
-            null, null,
-            null) == 0)
-                throw new Win32Exception();
+            try
+            {
+                if (ChangeServiceConfig(svc,
+                serviceInfo.serviceType,
+                serviceInfo.startType,
+                serviceInfo.errorControl,
+                newExecutablePath,
+                null,
+                IntPtr.Zero,
+                null,
+                null, null,
+                null) == 0)
+                    throw new Win32Exception();
+            }
+            finally
+            {
+                CloseServiceHandle(svc);
+                CloseServiceHandle(scman);
+            }
         }
 
         /// <summary>
@@ -431,21 +458,25 @@ namespace Common.WindowServiceActions
         }
 
         /// <summary>
-        /// Any failure is swallowed, including Stop on an already stopped service, so the service
-        /// may be left stopped. The waits have no timeout.
+        /// A stopped service is only started. A failure to stop or start is thrown to the caller.
+        /// The waits have no timeout.
         /// </summary>
         public static void RestartService(string serviceName)
         {
             ServiceController sc = new ServiceController(serviceName);
             try
             {
-                sc.Stop();
-                sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                if (sc.Status != ServiceControllerStatus.Stopped)
+                {
+                    sc.Stop();
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                }
                 sc.Start();
                 sc.WaitForStatus(ServiceControllerStatus.Running);
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }

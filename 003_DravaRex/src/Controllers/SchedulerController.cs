@@ -138,7 +138,8 @@ namespace DravaRex.Controllers
         }
 
         /// <summary>
-        /// API to add a new schedule to DB also start the scheduler
+        /// API to add a new schedule to DB also start the scheduler, without a token only when
+        /// CommonProps:AllowAnonymous is "true"
         /// </summary>
         /// <param name="Schedule">Schedule that is passed via api</param>
         /// <returns>Schedule along with ScheduleId</returns>
@@ -146,6 +147,8 @@ namespace DravaRex.Controllers
         [AllowAnonymous]
         public ScheduleWrapper AddScheduleAnonymous([FromBody] ScheduleWrapper Schedule)
         {
+            if (_configuration["CommonProps:AllowAnonymous"] != "true")
+                throw new UnauthorizedAccessException("unauthorized");
             var schedule = DBManagerV2.AddSchedule(Schedule);
 
             var XML = new TaskScheduling(_nodeServices, nodeconfig, schedule.ScheduleId, _configuration, _log, _SqlSettings);
