@@ -121,7 +121,19 @@ namespace Tests
             Mail("old", DateTime.UtcNow.AddDays(-3));
             string fresh = Mail("new", DateTime.UtcNow.AddMinutes(-1));
 
-            await Run(Input("Rerun", new { migrationResult = new { ActionLastRunTime = DateTime.UtcNow.AddDays(-1).ToString("o") } }));
+            // On a machine eight hours behind UTC the window still starts at the last run.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Los_Angeles");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                await Run(Input("Rerun", new { migrationResult = new { ActionLastRunTime = DateTime.UtcNow.AddHours(-1).ToString("o") } }));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
 
             Assert.Equal(new[] { "Subject: new\r\n\r\nhttps://new.sharepoint.com/sites/team/new\r\n" }, TargetMails());
             Assert.Equal(new Dictionary<string, string> { { fresh, "0" } }, Rows());
