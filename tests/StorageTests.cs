@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Common.Modals;
 using Common.Service;
 using Common.Storage;
+using Microsoft.WindowsAzure.Storage.Table;
 using Xunit;
 using static Common.Models.TableStorage;
 
@@ -75,10 +76,10 @@ namespace Tests
         {
             var t = NewName();
             // 1001 rows in "items" (more than one segment), 150 in "small" (more than one batch).
-            var rows = Enumerable.Range(0, 1151).Select(i => new Microsoft.WindowsAzure.Storage.Table.DynamicTableEntity(i <= 1000 ? "items" : "small", i.ToString("D4")));
+            var rows = Enumerable.Range(0, 1151).Select(i => new DynamicTableEntity(i <= 1000 ? "items" : "small", i.ToString("D4")));
             foreach (var batch in rows.GroupBy(r => r.PartitionKey).SelectMany(p => p.Chunk(100)))
             {
-                var insert = new Microsoft.WindowsAzure.Storage.Table.TableBatchOperation();
+                var insert = new TableBatchOperation();
                 foreach (var row in batch)
                     insert.Insert(row);
                 await CloudStorage.GetCloudTable(t).ExecuteBatchAsync(insert);

@@ -464,20 +464,13 @@ namespace Common.WindowServiceActions
         public static void RestartService(string serviceName)
         {
             ServiceController sc = new ServiceController(serviceName);
-            try
+            if (sc.Status != ServiceControllerStatus.Stopped)
             {
-                if (sc.Status != ServiceControllerStatus.Stopped)
-                {
-                    sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped);
-                }
-                sc.Start();
-                sc.WaitForStatus(ServiceControllerStatus.Running);
+                sc.Stop();
+                sc.WaitForStatus(ServiceControllerStatus.Stopped);
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            sc.Start();
+            sc.WaitForStatus(ServiceControllerStatus.Running);
         }
     }
 }
