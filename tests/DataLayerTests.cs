@@ -36,7 +36,7 @@ namespace Tests
 
         public DataLayerTests()
         {
-            string content = Path.Combine(ProgramHost.RepoRoot, "003_DravaRex");
+            string content = Path.Combine(ProgramHost.RepoRoot, "DravaRex");
             JObject settings = JObject.Parse(File.ReadAllText(Path.Combine(content, "appsettings.json")));
             _db = Path.Combine(_dir, "data.sqlite");
             _common = settings["CommonProps"]["DBSettings"].ToObject<CommonDBSettings>();

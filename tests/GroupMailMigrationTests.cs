@@ -30,7 +30,7 @@ namespace Tests
             Directory.CreateDirectory(Inbox(Target));
             _settings = new MailBoxMigrationSettings { GroupMailMigrationDBPath = _work, GroupMailMigrationDBName = "mail.sqlite", GroupMailMigrationTableName = "GroupMail" };
             DBManagerV2.init(new CommonDBSettings { UserTableName = "Users", ScheduleTableName = "Schedules" },
-                new NodeConfig { ConfigFilePath = Path.Combine(ProgramHost.RepoRoot, "003_DravaRex", "Resources", "ColumnConfig.json") }, null, _settings);
+                new NodeConfig { ConfigFilePath = Path.Combine(ProgramHost.RepoRoot, "DravaRex", "Resources", "ColumnConfig.json") }, null, _settings);
         }
 
         public void Dispose() => Directory.Delete(_work, true);

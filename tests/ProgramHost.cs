@@ -48,8 +48,8 @@ namespace Tests
         public static string CreateContentFolder(IDictionary<string, string> settings)
         {
             string root = Directory.CreateTempSubdirectory("dravarex").FullName;
-            string contentRoot = Path.Combine(root, "003_DravaRex");
-            CopyContent(Path.Combine(RepoRoot, "003_DravaRex"), contentRoot);
+            string contentRoot = Path.Combine(root, "DravaRex");
+            CopyContent(Path.Combine(RepoRoot, "DravaRex"), contentRoot);
             Directory.CreateSymbolicLink(Path.Combine(root, "stubs"), Path.Combine(RepoRoot, "stubs"));
             WriteSettings(Path.Combine(contentRoot, "appsettings.json"), settings);
             return contentRoot;

@@ -100,7 +100,7 @@ namespace Tests
         {
             string dir = Directory.CreateTempSubdirectory("users").FullName;
             var settings = new CommonDBSettings { DatabaseName = "u.sqlite", UserTableName = "Users", ScheduleTableName = "Schedules", DBPath = Path.Combine(dir, "u.sqlite") };
-            DBManagerV2.init(settings, new NodeConfig { ConfigFilePath = Path.Combine(ProgramHost.RepoRoot, "003_DravaRex", "Resources", "ColumnConfig.json") });
+            DBManagerV2.init(settings, new NodeConfig { ConfigFilePath = Path.Combine(ProgramHost.RepoRoot, "DravaRex", "Resources", "ColumnConfig.json") });
             DBManagerV2.InitDbSetting();
             try
             {

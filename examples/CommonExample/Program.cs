@@ -12,7 +12,7 @@ using static Common.Modals.PowerBiSyncModel;
 namespace CommonExample
 {
     /// <summary>
-    /// A few calls of 001_Common that the program does not make: the automate tables and accounts
+    /// A few calls of the Common library that the program does not make: the automate tables and accounts
     /// in SQLite, the roles of the claims file, a mail through the SES stand-in's outbox and a
     /// Win32 error text.
     /// </summary>
