@@ -67,7 +67,7 @@ namespace DravaRex
                     _logger.LogInformation(serviceOptions.libraryPath);
                     _logger.LogInformation(serviceOptions.StartFunction);
                     var svc = new NodeService(serviceOptions.StartFunction, nodeService, serviceOptions.libraryPath, string.Empty, null);
-                    var obj1 = svc.DoExecute();
+                    _ = svc.DoExecute();
                 }
                 catch (Exception e)
                 {
@@ -91,22 +91,22 @@ namespace DravaRex
                             .AddJsonFile("appsettings.json"); //load this file
 
             //build configuration  
-            IConfiguration _configuration = builder.Build();
+            IConfiguration configuration = builder.Build();
             
             // LibraryPath is a format string, with {0} as DefaultLibKey and {1} as
             // DefaultIndexFileName. For example, "libs/{0}/{1}" with "core" and "index.js" gives
             // "libs/core/index.js", which GetFullPath then resolves against the current directory.
-            string indexFile=string.Format(_configuration.GetSection("CommonProps:NodeConfig:LibraryPath")?.Value,
-                                       _configuration.GetSection("CommonProps:NodeConfig:DefaultLibKey")?.Value,
-                                       _configuration.GetSection("CommonProps:NodeConfig:DefaultIndexFileName")?.Value);
+            string indexFile=string.Format(configuration.GetSection("CommonProps:NodeConfig:LibraryPath")?.Value,
+                                       configuration.GetSection("CommonProps:NodeConfig:DefaultLibKey")?.Value,
+                                       configuration.GetSection("CommonProps:NodeConfig:DefaultIndexFileName")?.Value);
 
-            string libraryPath = System.IO.Path.GetFullPath(indexFile);
+            string libraryPath = Path.GetFullPath(indexFile);
 
             // The keys are read under "SeriveOptions" exactly as spelled, so the config file must
             // use the same name.
-            string startFunction = _configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:StartFunction")?.Value;
-            string stopFunction = _configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:StopFunction")?.Value;
-            string type = _configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:type")?.Value;
+            string startFunction = configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:StartFunction")?.Value;
+            string stopFunction = configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:StopFunction")?.Value;
+            string type = configuration.GetSection("CommonProps:WindowServiceSettings:SeriveOptions:type")?.Value;
             return new ServiceOptions()
             {
                 libraryPath= libraryPath,
@@ -134,7 +134,7 @@ namespace DravaRex
                     var serviceProvider = services.BuildServiceProvider();
                     var nodeService = serviceProvider.GetRequiredService<INodeJSService>();
                     var svc = new NodeService(serviceOptions.StopFunction, nodeService, serviceOptions.libraryPath, string.Empty, null);
-                    var obj1 = svc.DoExecute();
+                    _ = svc.DoExecute();
                 }
                 catch (Exception e)
                 {

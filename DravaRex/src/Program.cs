@@ -53,8 +53,8 @@ namespace DravaRex
                     var httpsCertificateStoreLocation = (StoreLocation)Enum.Parse(typeof(StoreLocation), AppSetting.GetSection("CommonProps:HttpsCertificateConfig:StoreLocation")?.Value, true);
 
                     // Load certificate in profile store and Setting up Kestrel  (for KestrelWindowService)
-                    var certificateFromThumpPrint = GetCertificateByThumbPrint(AppSetting.GetSection("CommonProps:HttpsCertificateConfig:ThumbPrint")?.Value, httpsCertificateStoreLocation);
-                    certificate = GetCertificate(certificateFromThumpPrint.Thumbprint, httpsCertificateStoreName, httpsCertificateStoreLocation);
+                    var certificateFromThumbprint = GetCertificateByThumbPrint(AppSetting.GetSection("CommonProps:HttpsCertificateConfig:ThumbPrint")?.Value, httpsCertificateStoreLocation);
+                    certificate = GetCertificate(certificateFromThumbprint.Thumbprint, httpsCertificateStoreName, httpsCertificateStoreLocation);
                     var pfx = new X509Certificate2(certificate);
 
                     // "--console" is removed so it does not reach the host's command-line
@@ -130,34 +130,33 @@ namespace DravaRex
                 )
                 .UseStartup<Startup>();
 
-        private static X509Certificate2 GetCertificate(string certificateName, StoreName storeName, StoreLocation storeLocation)
+        private static X509Certificate2 GetCertificate(string thumbprint, StoreName storeName, StoreLocation storeLocation)
         {
             using var store = new X509Store(storeName, storeLocation);
             store.Open(OpenFlags.ReadOnly);
             // Takes the certificate with the thumbprint of the one found by thumbprint.
-            var x509Certificate2 = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x509 => x509.Thumbprint == certificateName);
+            var x509Certificate2 = store.Certificates.Cast<X509Certificate2>().FirstOrDefault(x509 => x509.Thumbprint == thumbprint);
             if (x509Certificate2 == null)
             {
                 throw new ApplicationException(
-                    String.Format("Cannot find certificate: {0} in store: {1} ", certificateName, storeName));
+                    String.Format("Cannot find certificate: {0} in store: {1} ", thumbprint, storeName));
             }
             store.Close();
             return x509Certificate2;
         }
 
-        private static X509Certificate2 GetCertificateByThumbPrint(string thumbPrint, StoreLocation store)
+        private static X509Certificate2 GetCertificateByThumbPrint(string thumbPrint, StoreLocation storeLocation)
         {
             var cert = new X509Certificate2();
-            var certStore = new X509Store(store);
+            var certStore = new X509Store(storeLocation);
             certStore.Open(OpenFlags.ReadOnly);
 
-            string certThumbprint = thumbPrint;
             try
             {
                 // Whitespace is stripped and the thumbprint uppercased, so a value pasted with
                 // spaces or in lowercase still matches. validOnly is false, so expired or
                 // untrusted certificates are also returned.
-                var certCollection = certStore.Certificates.Find(X509FindType.FindByThumbprint, System.Text.RegularExpressions.Regex.Replace(certThumbprint, @"\s+", "").ToUpper(), false);
+                var certCollection = certStore.Certificates.Find(X509FindType.FindByThumbprint, System.Text.RegularExpressions.Regex.Replace(thumbPrint, @"\s+", "").ToUpper(), false);
                 if (certCollection.Count > 0)
                 {
                     cert = certCollection[0];

@@ -60,8 +60,8 @@ namespace DravaRex
                 XmlDocument xmlConfig = new XmlDocument();
                 using (var log4netConfig = File.OpenRead("log4net.config"))
                     xmlConfig.Load(log4netConfig);
-                ILoggerRepository LoggerRepository = log4net.LogManager.CreateRepository(Assembly.GetEntryAssembly(), typeof(Hierarchy));
-                log4net.Config.XmlConfigurator.Configure(LoggerRepository, xmlConfig["log4net"]);
+                ILoggerRepository loggerRepository = log4net.LogManager.CreateRepository(Assembly.GetEntryAssembly(), typeof(Hierarchy));
+                log4net.Config.XmlConfigurator.Configure(loggerRepository, xmlConfig["log4net"]);
                 log4net.LogManager.GetRepository().Threshold = log4net.Core.Level.Error;
                 log.Info("Application - started");
 
@@ -183,8 +183,8 @@ namespace DravaRex
                     options.TimeoutMS = -1;
                 });
 
-                ServiceProvider ServiceProvider = services.BuildServiceProvider();
-                INodeJSService nodeJSService = ServiceProvider.GetRequiredService<INodeJSService>();
+                ServiceProvider serviceProvider = services.BuildServiceProvider();
+                INodeJSService nodeJSService = serviceProvider.GetRequiredService<INodeJSService>();
                 services.AddSingleton<INodeJSService>(nodeJSService);
 
                 RoleManager.claimFilePath = commonProps.NodeConfig.AppClaimsJsonPath;

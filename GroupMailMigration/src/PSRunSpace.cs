@@ -73,18 +73,18 @@ namespace GroupMailMigration
             StopMigration = false;
             try
             {
-                log.Info($"Group mail migration called");
+                log.Info("Group mail migration called");
                 ExportImportInfo mailInfo = JsonConvert.DeserializeObject<ExportImportInfo>(obj.ToString());
                 // The database file lives under the configured path, which is made absolute first.
                 // The database and table are created before any item is processed.
                 sqlDbPath = Path.Combine(Path.GetFullPath(mailInfo.MailBoxMigrationSettings.GroupMailMigrationDBPath), mailInfo.MailBoxMigrationSettings.GroupMailMigrationDBName);
                 DBManagerV2.CreateDatabaseAndTable(sqlDbPath, mailInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, mailInfo.MailBoxMigrationSettings.GroupMailMigrationDBName);
-                ExchangeServiceResponse sourceService = GetSourceService(mailInfo);
-                ExchangeService SourceService = sourceService.ExchangeService;
-                Folder SourceInbox = sourceService.Inbox;
-                ExchangeServiceResponse targetService = GetTargetService(mailInfo);
-                ExchangeService TargetService = targetService.ExchangeService;
-                Folder TargetInbox = targetService.Inbox;
+                ExchangeServiceResponse sourceResponse = GetSourceService(mailInfo);
+                ExchangeService SourceService = sourceResponse.ExchangeService;
+                Folder SourceInbox = sourceResponse.Inbox;
+                ExchangeServiceResponse targetResponse = GetTargetService(mailInfo);
+                ExchangeService TargetService = targetResponse.ExchangeService;
+                Folder TargetInbox = targetResponse.Inbox;
                 // Any action other than Migrate or Rerun retries the results passed in with the
                 // request.
                 if (mailInfo.action == "Migrate" || mailInfo.action == "Rerun")
@@ -111,7 +111,7 @@ namespace GroupMailMigration
             {
                 log.Error(ex);
                 response.Status = "Failed";
-                response.Message = "Failed-" + ex.Message; ;
+                response.Message = "Failed-" + ex.Message;
             }
             return response;
         }
@@ -257,8 +257,8 @@ namespace GroupMailMigration
                     }
                 }
 
-                FolderId targetInboxID = root.Id;
-                Inbox = Folder.Bind(service, targetInboxID);
+                FolderId sourceInboxID = root.Id;
+                Inbox = Folder.Bind(service, sourceInboxID);
                 return new ExchangeServiceResponse() { ExchangeService = service, Inbox = Inbox };
             }
             catch (Exception ex)
@@ -371,18 +371,16 @@ namespace GroupMailMigration
                 mailmigrationStatus.LastUpdatedTime = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow);
             }
 
-            var obj = mailmigrationStatus;
-
             // An existing row is updated by SourceMailKey, and a new row is inserted with every
             // public property of MigrationStatus as a column.
             if (migrationInfo != null)
             {
-                await DBManagerV2.UpdateDataInTable("SourceMailKey", mailmigrationStatus.SourceMailKey, obj, importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, sqlDbPath);
+                await DBManagerV2.UpdateDataInTable("SourceMailKey", mailmigrationStatus.SourceMailKey, mailmigrationStatus, importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, sqlDbPath);
             }
             else
             {
-                PropertyInfo[] propInfoList = obj.GetType().GetProperties();
-                DBManagerV2.AddDataInTable(importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, propInfoList, obj, sqlDbPath);
+                PropertyInfo[] propInfoList = mailmigrationStatus.GetType().GetProperties();
+                DBManagerV2.AddDataInTable(importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, propInfoList, mailmigrationStatus, sqlDbPath);
             }
 
             // Each source item appears at most once per target in the result list.
@@ -446,10 +444,9 @@ namespace GroupMailMigration
             statusMessage.Status = "InProgress";
             log.Info($"Mail migration called for {info.sourceGroupAddress}");
             List<MigrationStatus> mailResult = new List<MigrationStatus>();
-            List<MigrationStatus> failedResults = new List<MigrationStatus>();
             // The JSON round trip turns the loosely typed results from the request into
             // MigrationStatus objects. A null results value yields a null list and fails at Count.
-            failedResults = JsonConvert.DeserializeObject<List<MigrationStatus>>(JsonConvert.SerializeObject(info.results));
+            List<MigrationStatus> failedResults = JsonConvert.DeserializeObject<List<MigrationStatus>>(JsonConvert.SerializeObject(info.results));
             
             int exportedItemCount = 0;
             for (int i = 0; i < failedResults.Count; i++)
@@ -545,17 +542,15 @@ namespace GroupMailMigration
             {
                 mailResult.Add(mailmigrationStatus);
             }
-            var obj = mailmigrationStatus;
-
              if (mailmigrationStatus != null)
             {
                 // The stored row with this SourceMailKey is overwritten with the new result.
-                await DBManagerV2.UpdateDataInTable("SourceMailKey", mailmigrationStatus.SourceMailKey, obj, importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, sqlDbPath);
+                await DBManagerV2.UpdateDataInTable("SourceMailKey", mailmigrationStatus.SourceMailKey, mailmigrationStatus, importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, sqlDbPath);
             }
             else
             {
-                PropertyInfo[] propInfoList = obj.GetType().GetProperties();
-                DBManagerV2.AddDataInTable(importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, propInfoList, obj, sqlDbPath);
+                PropertyInfo[] propInfoList = mailmigrationStatus.GetType().GetProperties();
+                DBManagerV2.AddDataInTable(importInfo.MailBoxMigrationSettings.GroupMailMigrationTableName, propInfoList, mailmigrationStatus, sqlDbPath);
             }
             return status;
         }

@@ -36,8 +36,8 @@ namespace DravaRex.Controllers
         {
             // Round-tripping the command result through JSON yields a dynamic object read by field
             // name; a missing Result field throws instead of failing sign-in.
-            string s = JsonConvert.SerializeObject(ActionExecutor.ExecuteCommand("AdAudit_GetAuthenticateAdUser", JsonConvert.SerializeObject(json)));
-            dynamic data = JsonConvert.DeserializeObject<object>(s);
+            string resultJson = JsonConvert.SerializeObject(ActionExecutor.ExecuteCommand("AdAudit_GetAuthenticateAdUser", JsonConvert.SerializeObject(json)));
+            dynamic data = JsonConvert.DeserializeObject<object>(resultJson);
             tenantId = data.Result.domainName.ToString();
             userId = data.Result.userGuid.ToString();
             dynamic userName = data.Result.userName.ToString();

@@ -88,8 +88,8 @@ namespace DravaRex.Controllers
         {
             var schedule = DBManagerV2.AddSchedule(Schedule);
 
-            var XML = new TaskScheduling(_nodeServices, nodeconfig, schedule.ScheduleId, _configuration, _log, _SqlSettings);
-            _schedulerService.AddScheduleTask(XML);
+            var scheduledTask = new TaskScheduling(_nodeServices, nodeconfig, schedule.ScheduleId, _configuration, _log, _SqlSettings);
+            _schedulerService.AddScheduleTask(scheduledTask);
             return schedule;
         }
 
@@ -101,8 +101,7 @@ namespace DravaRex.Controllers
         [HttpGet]
         public ScheduleWrapper GetSchedule([FromQuery] string ScheduleId)
         {
-            var schedule = DBManagerV2.GetSchedule(ScheduleId);
-            return schedule;
+            return DBManagerV2.GetSchedule(ScheduleId);
         }
 
         /// <summary>
@@ -151,8 +150,8 @@ namespace DravaRex.Controllers
                 throw new UnauthorizedAccessException("unauthorized");
             var schedule = DBManagerV2.AddSchedule(Schedule);
 
-            var XML = new TaskScheduling(_nodeServices, nodeconfig, schedule.ScheduleId, _configuration, _log, _SqlSettings);
-            _schedulerService.AddScheduleTask(XML);
+            var scheduledTask = new TaskScheduling(_nodeServices, nodeconfig, schedule.ScheduleId, _configuration, _log, _SqlSettings);
+            _schedulerService.AddScheduleTask(scheduledTask);
             return schedule;
         }
 
@@ -164,7 +163,7 @@ namespace DravaRex.Controllers
         [AllowAnonymous]
         public async Task<string> RunSchedule([FromQuery] string key)
         {
-            await (_schedulerService.ExecuteOnceAsyncNow(null, key, null));
+            await _schedulerService.ExecuteOnceAsyncNow(null, key, null);
             return "Scheduler run successfully";
         }
     }

@@ -78,8 +78,8 @@ namespace DravaRex.Controllers
                 }
             }
 
-            var Found = DBManager.GetUser(user.UserId);
-            return Found is null ? _DBManager.AddUser(user) : Found;
+            var found = DBManager.GetUser(user.UserId);
+            return found is null ? _DBManager.AddUser(user) : found;
         }
 
         /// <summary>

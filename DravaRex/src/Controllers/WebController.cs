@@ -12,7 +12,7 @@ namespace DravaRex.Controllers
 
         public IActionResult Index()
         {
-            // Also resolved against the working directory.
+            // Resolved against the working directory.
             var path = Path.Combine(Directory.GetCurrentDirectory(), "wwwroot", "SharepointToDoClient", "index.html");
             return PhysicalFile(path, "text/html");
         }

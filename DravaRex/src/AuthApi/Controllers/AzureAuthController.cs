@@ -46,18 +46,14 @@ namespace AuthApi.Controllers
             tenantId = User.FindFirstValue("http://schemas.microsoft.com/identity/claims/tenantid");
             userId = User.FindFirstValue("http://schemas.microsoft.com/identity/claims/objectidentifier");
             string name = User.FindFirstValue("name");
-            var upn = User.FindFirstValue("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/upn");
             // The lifetime is fixed at ten days in UTC. The same value goes to TokenManager and is
             // returned as expires_on. For example, a token issued at 12:00 on the 1st expires at
             // 12:00 on the 11th.
-            DateTime dt = DateTime.UtcNow.AddDays(10);
+            DateTime expiryDate = DateTime.UtcNow.AddDays(10);
             try
             {
-                CustomToken customToken = TokenManager.GetToken(tenantId, userId, dt, tokenOptions, _configuration["CommonProps:DBSettings:UserTableName"], name, _nodeConfig, _SqlSettings);
-                string returnUrl = string.Empty;
-
-                var response= new { success = true, UID = userId, access_token = customToken.token, expires_on = dt , uname= name,rolename= customToken.roleName };
-                return response;
+                CustomToken customToken = TokenManager.GetToken(tenantId, userId, expiryDate, tokenOptions, _configuration["CommonProps:DBSettings:UserTableName"], name, _nodeConfig, _SqlSettings);
+                return new { success = true, UID = userId, access_token = customToken.token, expires_on = expiryDate , uname= name,rolename= customToken.roleName };
 
             }
             catch (System.UnauthorizedAccessException ua)
@@ -90,14 +86,11 @@ namespace AuthApi.Controllers
                 tenantId = "ElrevanCustom";
                 userId = "ElrevanCustom";
                 string name = "ElrevanCustom";
-                DateTime dt = DateTime.UtcNow.AddDays(10);
+                DateTime expiryDate = DateTime.UtcNow.AddDays(10);
                 try
                 {
-                    CustomToken customToken = TokenManager.GetCustomToken(tenantId, userId, dt, tokenOptions, _configuration["CommonProps:DBSettings:UserTableName"], name, _nodeConfig, _SqlSettings);
-                    string returnUrl = string.Empty;
-
-                    var response = new { success = true, UID = userId, access_token = customToken.token, expires_on = dt, uname = name, rolename = customToken.roleName };
-                    return response;
+                    CustomToken customToken = TokenManager.GetCustomToken(tenantId, userId, expiryDate, tokenOptions, _configuration["CommonProps:DBSettings:UserTableName"], name, _nodeConfig, _SqlSettings);
+                    return new { success = true, UID = userId, access_token = customToken.token, expires_on = expiryDate, uname = name, rolename = customToken.roleName };
 
                 }
                 catch (System.UnauthorizedAccessException ua)
