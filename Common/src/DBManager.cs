@@ -106,55 +106,55 @@ namespace Common
             log.Info("Create Table " + tableName);
 
             ConfigDetails configDetails = JsonConvert.DeserializeObject<ConfigDetails>(File.ReadAllText(Path.GetFullPath(_nodeConfig.ConfigFilePath)));
-            List<ColumnSettings> List = new List<ColumnSettings>();
+            List<ColumnSettings> columns = new List<ColumnSettings>();
 
             // User and schedule table names are compared without a null check, so CommonDBSettings
             // must name both tables.
             if (_SqlSettings.UserTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.UserTableColumns.ToList();
+                columns = configDetails.UserTableColumns.ToList();
             }
             else if (_SqlSettings.ScheduleTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.ScheduleTableColumns.ToList();
+                columns = configDetails.ScheduleTableColumns.ToList();
             }
             else if (_jalviMexAutomateDBSettings != null && _jalviMexAutomateDBSettings.ScheduleInfoTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.ScheduleInfoTableColumns.ToList();
+                columns = configDetails.ScheduleInfoTableColumns.ToList();
             }
             else if (_jalviMexAutomateDBSettings != null && _jalviMexAutomateDBSettings.HistoryTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.HistoryTableColumns.ToList();
+                columns = configDetails.HistoryTableColumns.ToList();
             }
             else if (_jalviMexAutomateDBSettings != null && (_jalviMexAutomateDBSettings.VelsatoAccountTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase)
                 || _jalviMexAutomateDBSettings.OneDriveAccountTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase)
                 || _jalviMexAutomateDBSettings.PowerBiAccountTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase)
                 || _jalviMexAutomateDBSettings.PlannerAccountTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase)))
             {
-                List = configDetails.AccountTableColumns.ToList();
+                columns = configDetails.AccountTableColumns.ToList();
             }
             else if (_MailBoxMigrationSettings != null && _MailBoxMigrationSettings.GroupMailMigrationTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.GroupMailMigrationTableColumns.ToList();
+                columns = configDetails.GroupMailMigrationTableColumns.ToList();
             }
             else if (_SharepointMigrationSettings != null && _SharepointMigrationSettings.SpFileManifestTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.SpFileManifestColumns.ToList();
+                columns = configDetails.SpFileManifestColumns.ToList();
             }
             else if (_SharepointMigrationSettings != null && _SharepointMigrationSettings.SpListMigrationTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.SpListMigrationColumns.ToList();
+                columns = configDetails.SpListMigrationColumns.ToList();
             }
             else if (_SharepointMigrationSettings != null && _SharepointMigrationSettings.SpDocumentMigrationTableName.Equals(tableName, StringComparison.OrdinalIgnoreCase))
             {
-                List = configDetails.SpDocumentMigrationColumns.ToList();
+                columns = configDetails.SpDocumentMigrationColumns.ToList();
             }
 
             // ColumnType is pasted in verbatim, so constraints such as PRIMARY KEY can be given
             // there. For example, the columns UserId TEXT PRIMARY KEY and Name TEXT give "UserId
             // TEXT PRIMARY KEY,Name TEXT". A table name that matches no setting leaves the list
             // empty, and SQLite rejects a table with no columns, so RunQuery throws.
-            var mappings = String.Join(",", List.Select(w => $"{w.ColumnName} {w.ColumnType}"));
+            var mappings = String.Join(",", columns.Select(w => $"{w.ColumnName} {w.ColumnType}"));
             // IF NOT EXISTS makes this a no-op for an existing table, so columns added to the
             // config later never reach tables that already exist.
             RunQuery("CREATE TABLE IF NOT EXISTS [" + tableName + "] (" + mappings + ")", dbPath);
@@ -567,9 +567,8 @@ namespace Common
                     string parameterName = "@p" + Parameters.Count;
                     DataSet.Add(QuoteIdentifier(item.Name) + "= " + parameterName);
                     // JToken.ToString gives a string value without quotes, but gives an object or
-                    // array as indented JSON. A JSON null is a JValue that prints as "", and the
-                    // object cast makes ?. test only for a missing token.
-                    Parameters.Add(new SQLiteParameter(parameterName, ((object)item.Value)?.ToString() ?? ""));
+                    // array as indented JSON. A JSON null is a JValue that prints as "".
+                    Parameters.Add(new SQLiteParameter(parameterName, item.Value?.ToString() ?? ""));
                 }
                 Parameters.Add(new SQLiteParameter("@scheduleId", ScheduleId));
                 string DataString = string.Join(",", DataSet);
@@ -598,7 +597,7 @@ namespace Common
                 {
                     string parameterName = "@p" + Parameters.Count;
                     DataSet.Add(QuoteIdentifier(item.Name) + "= " + parameterName);
-                    Parameters.Add(new SQLiteParameter(parameterName, ((object)item.Value)?.ToString() ?? ""));
+                    Parameters.Add(new SQLiteParameter(parameterName, item.Value?.ToString() ?? ""));
                 }
                 Parameters.Add(new SQLiteParameter("@userId", UserId));
                 string DataString = string.Join(",", DataSet);

@@ -212,7 +212,7 @@ namespace Common
         /// </summary>
         public static SQLiteConnection GetDBConnection(string dbPath)
         {
-            SQLiteConnection conn = new SQLiteConnection($"Data Source=" + dbPath + ";Version=3;");
+            SQLiteConnection conn = new SQLiteConnection("Data Source=" + dbPath + ";Version=3;");
             conn.Open();
             return conn;
         }
@@ -241,8 +241,8 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         User user = new User
@@ -293,8 +293,8 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         users.Add(dataRow);
@@ -355,9 +355,9 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(query, connection);
-                    AddParameters(acc.SelectCommand, parameters);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(query, connection);
+                    AddParameters(adapter.SelectCommand, parameters);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         ScheduleWrapper schedule = new ScheduleWrapper
@@ -497,8 +497,7 @@ namespace Common
             try
             {
                 log.Info("Add schedule in DB " + Schedule.ScheduleId);
-                ScheduleWrapper data;
-                data = DBManagerV2.AddSchedule(Schedule);
+                ScheduleWrapper data = DBManagerV2.AddSchedule(Schedule);
                 var myTask = new TaskScheduling(nodeServices, _nodeConfig, data.ScheduleId, configuration, log, _SqlSettings);
                 schedulerService.AddScheduleTask(myTask);
                 log.Info("Schedule added in DB " + Schedule.ScheduleId);
@@ -607,9 +606,9 @@ namespace Common
                 List<ScheduleInfo> scheduleInfos = new List<ScheduleInfo>();
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    AddParameters(acc.SelectCommand, new Dictionary<string, object> { { "@ScheduleId", scheduleId } });
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    AddParameters(adapter.SelectCommand, new Dictionary<string, object> { { "@ScheduleId", scheduleId } });
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var scheduleInfo = new ScheduleInfo
@@ -674,8 +673,8 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var scheduleInfo = new ScheduleInfo
@@ -717,9 +716,9 @@ namespace Common
                 List<AccountWrapper> accounts = new List<AccountWrapper>();
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    AddParameters(acc.SelectCommand, new Dictionary<string, object> { { "@userId", userId } });
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    AddParameters(adapter.SelectCommand, new Dictionary<string, object> { { "@userId", userId } });
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var account = new AccountWrapper
@@ -753,8 +752,8 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var account = new AccountWrapper
@@ -765,13 +764,13 @@ namespace Common
                         // The value column holds a DeviceCodeResTokenWrapper as JSON. The table
                         // name is copied into type so callers know which account table the entry
                         // came from.
-                        var obj = JsonConvert.DeserializeObject<DeviceCodeResTokenWrapper>(account.value);
+                        var tokenWrapper = JsonConvert.DeserializeObject<DeviceCodeResTokenWrapper>(account.value);
                         var accountInfo = new AccountInfo
                         {
-                            userId = obj.userId,
-                            upn = obj.upn,
+                            userId = tokenWrapper.userId,
+                            upn = tokenWrapper.upn,
                             type = tablename,
-                            isInvalidGrant = obj.isInvalidGrant
+                            isInvalidGrant = tokenWrapper.isInvalidGrant
                         };
                         accountInfoList.Add(accountInfo);
                     }
@@ -800,9 +799,9 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    AddParameters(acc.SelectCommand, new Dictionary<string, object> { { "@from", from }, { "@to", to }, { "@ScheduleId", scheduleId } });
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    AddParameters(adapter.SelectCommand, new Dictionary<string, object> { { "@from", from }, { "@to", to }, { "@ScheduleId", scheduleId } });
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var historyTableWrapper = new HistoryTableWrapper
@@ -836,9 +835,9 @@ namespace Common
             {
                 using (SQLiteConnection connection = GetDBConnection(_SqlSettings.DBPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                    AddParameters(acc.SelectCommand, new Dictionary<string, object> { { "@ScheduleId", scheduleId } });
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                    AddParameters(adapter.SelectCommand, new Dictionary<string, object> { { "@ScheduleId", scheduleId } });
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var historyTableWrapper = new HistoryTableWrapper
@@ -872,9 +871,9 @@ namespace Common
             try {
                 using (var connection = GetDBConnection(dbPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(query, connection);
-                    AddParameters(acc.SelectCommand, parameters);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(query, connection);
+                    AddParameters(adapter.SelectCommand, parameters);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {                        
                         var data = new
@@ -918,9 +917,9 @@ namespace Common
             {
                 using (var connection = GetDBConnection(dbPath))
                 {
-                    SQLiteDataAdapter acc = new SQLiteDataAdapter(query, connection);
-                    AddParameters(acc.SelectCommand, parameters);
-                    acc.Fill(dataTable);
+                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(query, connection);
+                    AddParameters(adapter.SelectCommand, parameters);
+                    adapter.Fill(dataTable);
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
                         var data = new
@@ -968,9 +967,9 @@ namespace Common
             var values = new List<Object>();
             using (var connection = DBManagerV2.GetDBConnection(dbPath))
             {
-                SQLiteDataAdapter acc = new SQLiteDataAdapter(SqlQuery, connection);
-                AddParameters(acc.SelectCommand, new Dictionary<string, object> { { "@SourceMailKey", key } });
-                acc.Fill(dataTable);
+                SQLiteDataAdapter adapter = new SQLiteDataAdapter(SqlQuery, connection);
+                AddParameters(adapter.SelectCommand, new Dictionary<string, object> { { "@SourceMailKey", key } });
+                adapter.Fill(dataTable);
                 foreach (DataRow dataRow in dataTable.Rows)
                 {
                     var data = new

@@ -27,11 +27,11 @@ namespace Common
         /// </summary>
         public static ActionClaim GetActionClaim(string action)
         {
-            var obj = GetStoredActions().FirstOrDefault(item => item.ActionName.Equals(action, StringComparison.OrdinalIgnoreCase));
-            if (obj == null)
+            var actionClaim = GetStoredActions().FirstOrDefault(item => item.ActionName.Equals(action, StringComparison.OrdinalIgnoreCase));
+            if (actionClaim == null)
                 throw new InvalidOperationException("Action is invalid");
 
-            return obj;
+            return actionClaim;
         }
 
         public static List<ActionClaim> GetStoredActions()
@@ -57,8 +57,7 @@ namespace Common
             if (string.IsNullOrEmpty(json))
                 throw new InvalidOperationException("Claim file not configured");
 
-            var filedata = JObject.Parse(json);
-            return filedata;
+            return JObject.Parse(json);
         }
 
         public static List<string> GetFullAccessRole()
@@ -97,7 +96,7 @@ namespace Common
                         if (actionClaim != null)
                         {
                             if (actionClaim.Arguments != null)
-                                actionInfo.Args = (GetActionClaim(item).Arguments).Keys.ToList();
+                                actionInfo.Args = GetActionClaim(item).Arguments.Keys.ToList();
                         }
                     }
                     roleInfo.Actions.Add(actionInfo);

@@ -12,12 +12,12 @@ namespace Common
     /// </summary>
     public static class UserManagement
     {
-        public static void CreateUser(string name, string userId, string TenantId, string userRole, List<Modals.Permission> UserPermissions)
+        public static void CreateUser(string name, string userId, string TenantId, string userRole, List<Permission> UserPermissions)
         {
             List<User> users = GetUserList();
             // Uniqueness is per tenant and user id, both compared case-insensitively. The same
             // user id may be registered in another tenant.
-            var existingUser = users.FirstOrDefault((User item) => item.TenantId.EqualsIgnoreCase(TenantId) && item.UserId.EqualsIgnoreCase(userId));
+            var existingUser = users.FirstOrDefault(item => item.TenantId.EqualsIgnoreCase(TenantId) && item.UserId.EqualsIgnoreCase(userId));
             if (existingUser != null)
             {
                 throw new Exception("User already registered");
@@ -43,7 +43,7 @@ namespace Common
 
             // This lookup ignores tenant. If the same user id is registered in several tenants,
             // the first match in list order supplies the permissions.
-            var user = userslist.FirstOrDefault((User item) => item.UserId.EqualsIgnoreCase(userId));
+            var user = userslist.FirstOrDefault(item => item.UserId.EqualsIgnoreCase(userId));
 
             if (user == null)
             {
@@ -55,7 +55,7 @@ namespace Common
         public static void DeleteUser(string id)
         {
             var users = GetUserList();
-            var user = users.FirstOrDefault((User item) => item.Id.EqualsIgnoreCase(id));
+            var user = users.FirstOrDefault(item => item.Id.EqualsIgnoreCase(id));
             if (user == null)
             {
                 throw new Exception($"User with id '{id}' not found");
@@ -74,7 +74,7 @@ namespace Common
             var users = GetUserList();
             // Matches on Id only, not tenant. The copy below can move the user to another tenant,
             // while Id and UserId stay unchanged.
-            var existingUser = users.FirstOrDefault((User item) => item.Id.EqualsIgnoreCase(id));
+            var existingUser = users.FirstOrDefault(item => item.Id.EqualsIgnoreCase(id));
             if (existingUser == null)
             {
                 throw new Exception($"User with name '{user.Name}' not found");
@@ -86,10 +86,10 @@ namespace Common
             UpdateUserList(users);
         }
 
-        public static void UpdatePermission(string id, List<Modals.Permission> UserPermissions)
+        public static void UpdatePermission(string id, List<Permission> UserPermissions)
         {
             var users = GetUserList();
-            var existingUser = users.FirstOrDefault((User item) => item.Id.EqualsIgnoreCase(id));
+            var existingUser = users.FirstOrDefault(item => item.Id.EqualsIgnoreCase(id));
             if (existingUser == null)
             {
                 throw new Exception($"User with id '{id}' not found");
@@ -103,7 +103,7 @@ namespace Common
         {
             var users = GetUserList();
             // Both tenant and id must match, ignoring case.
-            var user = users.FirstOrDefault((User item) => item.Id.EqualsIgnoreCase(id) && item.TenantId.EqualsIgnoreCase(tenantId));
+            var user = users.FirstOrDefault(item => item.Id.EqualsIgnoreCase(id) && item.TenantId.EqualsIgnoreCase(tenantId));
             if (user == null)
             {
                 // Throws UnauthorizedAccessException instead of a generic exception, so callers
@@ -116,7 +116,7 @@ namespace Common
         public static void UpdateRole(string id, string userRole)
         {
             var users = GetUserList();
-            var user = users.FirstOrDefault((User item) => item.Id.EqualsIgnoreCase(id));
+            var user = users.FirstOrDefault(item => item.Id.EqualsIgnoreCase(id));
             if (user == null)
             {
                 throw new Exception($"User with id '{id}' not found");

@@ -39,11 +39,11 @@ namespace Common.Models
                 {
                     EntityId = Guid.NewGuid().ToString(),
                     PartitionKey = EntityTypes.UserTokenEntity,
-                    RowKey = entity.UPN.ToLower().ToString(),
+                    RowKey = entity.UPN.ToLower(),
                     RefreshToken = entity.RefreshToken,
                     W365AccessToken = entity.W365AccessToken,
-                    UserName = entity.UserName.ToLower().ToString(),
-                    UPN = entity.UPN.ToLower().ToString(),
+                    UserName = entity.UserName.ToLower(),
+                    UPN = entity.UPN.ToLower(),
                     ObjectId = entity.ObjectId.ToString(),
                     TenantId = entity.TenantId.ToString(),
                 };
