@@ -170,7 +170,7 @@ namespace Common
                     {
                         string responseStr = await resp.Content.ReadAsStringAsync();
                         HttpDeviceCodeResult deviceCodeResult = JsonConvert.DeserializeObject<HttpDeviceCodeResult>(responseStr);
-                        var result = new DeviceCodeInfo()
+                        return new DeviceCodeInfo()
                         {
                             UserCode = deviceCodeResult.user_code,
                             DeviceCode = deviceCodeResult.device_code,
@@ -180,7 +180,6 @@ namespace Common
                             Resource = resource,
                             ClientId = clientId
                         };
-                        return result;
                     }
                     else
                     {

@@ -212,13 +212,13 @@ namespace Common
                 // The patch body carries only the settings property, so the folder's other fields
                 // are sent unchanged. The property id must match the one in the read filter, or
                 // the settings written here would not be read back.
-                var taskfolder = new { SingleValueExtendedProperties = new List<Webhook.Common.Models.ExtendedProperty>() { } };
-                taskfolder.SingleValueExtendedProperties.Add(new Webhook.Common.Models.ExtendedProperty()
+                var settingsPatch = new { SingleValueExtendedProperties = new List<Webhook.Common.Models.ExtendedProperty>() { } };
+                settingsPatch.SingleValueExtendedProperties.Add(new Webhook.Common.Models.ExtendedProperty()
                 {
                     PropertyId = "String {66f5a359-4659-4830-9070-00047ec6ac6e} Name Setting",
                     Value = JsonConvert.SerializeObject(taskFolderSettings)
                 });
-                await webhookManager.UpdateOutlookTaskFolderSettings(token, _sharepointSyncInfo.OutlookUrl, taskFolder.Id, taskfolder);
+                await webhookManager.UpdateOutlookTaskFolderSettings(token, _sharepointSyncInfo.OutlookUrl, taskFolder.Id, settingsPatch);
                 await AddHistoryLog(TodoSub.Id, taskFolder.Id, $"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss.FFFZ}", new List<string>() { upn.ToLower() }, "Success", "Todo Subscription created");
             }
             return TodoSub;

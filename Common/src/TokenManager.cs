@@ -58,15 +58,14 @@ namespace Common
             "&" + "requested_token_use=" + "on_behalf_of" +
             "&" + "scope=" + "https%3A%2F%2Fgraph.microsoft.com%2F.default%20offline_access%20openid"
               , Encoding.UTF8, "application/x-www-form-urlencoded");
-            var request = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
-            using (var resp = await httpClient.PostAsync(request, content))
+            var tokenUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
+            using (var resp = await httpClient.PostAsync(tokenUrl, content))
             {
 
                 if (resp.IsSuccessStatusCode)
                 {
                     var responseContent = await resp.Content.ReadAsStringAsync();
-                    var result = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
-                    return result;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
                 }
 
             }
@@ -164,14 +163,13 @@ namespace Common
             "&" + "refresh_token=" + refresh_token +
             "&" + "scope=" + "openid"
               , Encoding.UTF8, "application/x-www-form-urlencoded");
-            var request = "https://login.microsoftonline.com/common/oauth2/token";
-            using (var resp = await client.PostAsync(request, content))
+            var tokenUrl = "https://login.microsoftonline.com/common/oauth2/token";
+            using (var resp = await client.PostAsync(tokenUrl, content))
             {
                 if (resp.IsSuccessStatusCode)
                 {
                     var responseContent = await resp.Content.ReadAsStringAsync();
-                    var result = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
-                    return result;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
                 }
             }
             return null;
@@ -188,14 +186,13 @@ namespace Common
             "&" + "scope=" + resource + "%2Fuser.read" +
             "&" + "refresh_token=" + Uri.EscapeDataString(refresh_token)
             , Encoding.UTF8, "application/x-www-form-urlencoded");
-            var request = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
-            using (var resp = await client.PostAsync(request, content))
+            var tokenUrl = "https://login.microsoftonline.com/common/oauth2/v2.0/token";
+            using (var resp = await client.PostAsync(tokenUrl, content))
             {
                 if (resp.IsSuccessStatusCode)
                 {
                     var responseContent = await resp.Content.ReadAsStringAsync();
-                    var result = Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
-                    return result;
+                    return Newtonsoft.Json.JsonConvert.DeserializeObject<AuthResult>(responseContent);
                 }
             }
             return null;
@@ -205,7 +202,7 @@ namespace Common
         {
             try
             {
-                var upn = userInfo.UserName.ToLower().ToString();
+                var upn = userInfo.UserName.ToLower();
                 var info = new TokenInfo();
                 info.DeskAppToken = await this.GetDeskAppToken(upn,userInfo.RefreshToken);
                 info.PlannerToken = await this.GetPlannerAppToken(upn, userInfo.RefreshToken);
@@ -400,7 +397,7 @@ namespace Common
         {
             try
             {
-                var upn = userInfo.UserName.ToLower().ToString();
+                var upn = userInfo.UserName.ToLower();
                 var info = new TokenInfo();
                 info.DeskAppToken = await this.GetDeskAppToken(upn, userInfo.RefreshToken);
                 info.PlannerToken = await this.GetPlannerAppToken(upn, userInfo.RefreshToken);

@@ -57,9 +57,9 @@ namespace Common.CSharpTimer
                     var result = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath).DoExecute(false);
                     RunningSchedules = JsonConvert.DeserializeObject<JObject>((string)result);
                 }
-                var libraryPath1 = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.plannerSyncLib, "nodeSync.js"));
-                var result1 = await new NodeService("GetScheduleStatus", _nodeServices, libraryPath1).DoExecute(false);
-                JObject Schedule = JsonConvert.DeserializeObject<JObject>((string)result1);
+                var plannerSyncLibraryPath = Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, Constant.plannerSyncLib, "nodeSync.js"));
+                var plannerSyncResult = await new NodeService("GetScheduleStatus", _nodeServices, plannerSyncLibraryPath).DoExecute(false);
+                JObject Schedule = JsonConvert.DeserializeObject<JObject>((string)plannerSyncResult);
                 // Running jobs are counted as top-level keys after merging, so a key reported by both
                 // engines counts once.
                 RunningSchedules.Merge(Schedule);

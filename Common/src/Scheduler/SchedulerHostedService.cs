@@ -32,10 +32,10 @@ namespace Common.Scheduler
             {
                 ScheduleWrapper schedule = DBManagerV2.GetSchedule(scheduledTask.ScheduleId);
                 // Re-initialising replaces any existing wrapper, so each ScheduleId has one entry.
-                var existingScheduler = _scheduledTasks.FindIndex(x => x.ScheduleId == scheduledTask.ScheduleId);
-                if (existingScheduler != -1)
+                var existingIndex = _scheduledTasks.FindIndex(x => x.ScheduleId == scheduledTask.ScheduleId);
+                if (existingIndex != -1)
                 {
-                    _scheduledTasks.RemoveAt(existingScheduler);
+                    _scheduledTasks.RemoveAt(existingIndex);
                 }
                 SchedulerTaskWrapper task = new SchedulerTaskWrapper
                 {
@@ -95,8 +95,8 @@ namespace Common.Scheduler
             var sTask = _scheduledTasks.FirstOrDefault(t => string.Equals(t.ScheduleId, scheduleId, StringComparison.OrdinalIgnoreCase));
             if (sTask != null) _scheduledTasks.Remove(sTask);
 
-            var s = _taskQueue.FirstOrDefault(t => string.Equals(t.ScheduleId, scheduleId, StringComparison.OrdinalIgnoreCase));
-            if (s != null) _taskQueue.Remove(s);
+            var queuedTask = _taskQueue.FirstOrDefault(t => string.Equals(t.ScheduleId, scheduleId, StringComparison.OrdinalIgnoreCase));
+            if (queuedTask != null) _taskQueue.Remove(queuedTask);
         }
 
         protected override async Task ExecuteAsync(CancellationToken cancellationToken)
@@ -170,11 +170,11 @@ namespace Common.Scheduler
         {
             try
             {
-                var schdleThatShouldRun = DBManagerV2.GetScheduleByKey(key);
-                log.Info("Running scheduler Id " + schdleThatShouldRun.ScheduleId);
+                var scheduleThatShouldRun = DBManagerV2.GetScheduleByKey(key);
+                log.Info("Running scheduler Id " + scheduleThatShouldRun.ScheduleId);
                 SchedulerTaskWrapper taskThatShouldRun;
                 lock (_scheduledTasks)
-                    taskThatShouldRun = _scheduledTasks.Find(t => t.ScheduleId == schdleThatShouldRun.ScheduleId);
+                    taskThatShouldRun = _scheduledTasks.Find(t => t.ScheduleId == scheduleThatShouldRun.ScheduleId);
                 // A manual run does not call Increment, so the cron slot stays the same. Only
                 // LastRunTime is saved.
                 var retData = await taskThatShouldRun.Task.ExecuteAsync(taskThatShouldRun.ScheduleId, taskThatShouldRun.NextRunTime, syncTimeInterval, true);

@@ -61,17 +61,17 @@ namespace Common.Scheduler
                 // defaults. LibraryPath is a format string: {0} is the library key and {1} is the
                 // index file. For example, "./lib/{0}/{1}" with "synclib" and "index.js" gives the
                 // full path of ./lib/synclib/index.js.
-                string filename = _nodeConfig.DefaultLibKey;
+                string libraryKey = _nodeConfig.DefaultLibKey;
                 string indexFileName = _nodeConfig.DefaultIndexFileName;
                 if (!string.IsNullOrEmpty(Schedule.LibraryKey))
                 {
-                    filename = Schedule.LibraryKey.ToString();
+                    libraryKey = Schedule.LibraryKey;
                 }
                 if (!string.IsNullOrEmpty(Schedule.IndexFileName))
                 {
-                    indexFileName = Schedule.IndexFileName.ToString();
+                    indexFileName = Schedule.IndexFileName;
                 }
-                var FilePath = System.IO.Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, filename, indexFileName));
+                var FilePath = System.IO.Path.GetFullPath(string.Format(_nodeConfig.LibraryPath, libraryKey, indexFileName));
                 if (Schedule.Type == Constant.SchedulePowershellType)
                 {
                     _log.Info("Initiate Do Execute function for  powerShell " + JsonConvert.SerializeObject(Schedule));
@@ -138,13 +138,13 @@ namespace Common.Scheduler
                 payload["LastRunStatus"] = result;
                 // The time is UTC with a literal Z. FFF drops trailing zero digits, so .500 prints
                 // as .5, and a zero fraction drops the dot too.
-                payload["LastUpdatedTime"] = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow); ;
+                payload["LastUpdatedTime"] = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow);
                 DBManagerV2.UpdateSchedule(Schedule.ScheduleId, payload);
                 throw ex;
 
             }
                 payload["LastRunStatus"] = result;
-                payload["LastUpdatedTime"] = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow); ;
+                payload["LastUpdatedTime"] = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow);
                 DBManagerV2.UpdateSchedule(Schedule.ScheduleId, payload);
 
                 // Only a Queued result marks the stored backup settings as queued.
@@ -155,9 +155,9 @@ namespace Common.Scheduler
                     Modals.PowerBiSyncModel.ScheduleInfo ScheduleInfo = await DBManagerV2.GetScheduleInfo(Schedule.ScheduleId);
                     if (ScheduleInfo != null)
                     {
-                        Modals.PowerBiSyncModel.BackupSettingsWrapper obj = JsonConvert.DeserializeObject<Modals.PowerBiSyncModel.BackupSettingsWrapper>(ScheduleInfo.value);
-                        obj.Status = "Queued";
-                        ScheduleInfo.value = JsonConvert.SerializeObject(obj);
+                        Modals.PowerBiSyncModel.BackupSettingsWrapper backupSettings = JsonConvert.DeserializeObject<Modals.PowerBiSyncModel.BackupSettingsWrapper>(ScheduleInfo.value);
+                        backupSettings.Status = "Queued";
+                        ScheduleInfo.value = JsonConvert.SerializeObject(backupSettings);
                         await DBManagerV2.UpdateDataInTable("ScheduleId", Schedule.ScheduleId, ScheduleInfo, _configuration["JalviMexAutomate:DBSettings:ScheduleInfoTableName"]);
                     }
                 }

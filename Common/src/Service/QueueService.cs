@@ -4,7 +4,6 @@ using Microsoft.Azure.Storage;
 using Microsoft.Azure.Storage.Queue;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
 using System;
 
 namespace Common.Service
@@ -83,7 +82,6 @@ namespace Common.Service
                 queueMessage.syncTime = timenow.AddDays(-2).ToString();
             }
 
-            var message = JsonConvert.SerializeObject(queueMessage);
             return queueMessage;
 
         }

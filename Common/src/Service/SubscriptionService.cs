@@ -55,10 +55,10 @@ namespace Common.Service
                 myCollection.PartitionKey.Paths.Add("/" + partitionKey);
                 // Throughput of 400 applies only when the collection is first created. An existing
                 // collection keeps its current setting.
-                var dbApps = await client.CreateDocumentCollectionIfNotExistsAsync(
+                var response = await client.CreateDocumentCollectionIfNotExistsAsync(
                     UriFactory.CreateDatabaseUri(databaseId), myCollection, new Microsoft.Azure.Documents.Client.RequestOptions { OfferThroughput = 400 });
 
-                myCollection = (DocumentCollection)dbApps;
+                myCollection = (DocumentCollection)response;
                 return myCollection;
             }
             catch (Exception)
@@ -75,9 +75,9 @@ namespace Common.Service
             {
                 using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
-                ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.UserCollectionID), userInfo);
+                ResourceResponse<Document> createdDocument = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.UserCollectionID), userInfo);
                 // _self is kept so that later replace calls can address this document by link.
-                userInfo._self = createdApplication.Resource.SelfLink;
+                userInfo._self = createdDocument.Resource.SelfLink;
                 return userInfo;
             }
             catch (Exception)
@@ -115,7 +115,7 @@ namespace Common.Service
 
                 // The replace is addressed by _self, which create fills in. The object passed in
                 // is returned unchanged, not the stored copy.
-                var docs = await documentClient.ReplaceDocumentAsync(data._self, data);
+                await documentClient.ReplaceDocumentAsync(data._self, data);
 
                 return data;
             }
@@ -160,8 +160,8 @@ namespace Common.Service
             {
                 using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
-                ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.SPCollectionID), spSubscriptionData);
-                spSubscriptionData._self = createdApplication.Resource.SelfLink;
+                ResourceResponse<Document> createdDocument = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.SPCollectionID), spSubscriptionData);
+                spSubscriptionData._self = createdDocument.Resource.SelfLink;
                 return spSubscriptionData;
             }
             catch (Exception)
@@ -449,8 +449,8 @@ namespace Common.Service
             {
                 using DocumentClient documentClient = new DocumentClient(new Uri(cosmosDBSettings.EndPointUrl), cosmosDBSettings.PrimaryKey);
 
-                ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.ToDoCollectionID), toDoSubscriptionData);
-                toDoSubscriptionData._self = createdApplication.Resource.SelfLink;
+                ResourceResponse<Document> createdDocument = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.ToDoCollectionID), toDoSubscriptionData);
+                toDoSubscriptionData._self = createdDocument.Resource.SelfLink;
                 return toDoSubscriptionData;
             }
             catch (Exception)
@@ -502,8 +502,8 @@ namespace Common.Service
                 // Every call assigns a fresh GUID id, so logging the same run twice stores two
                 // history documents.
                 HistoryLog.id = Guid.NewGuid().ToString();
-                ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.HistoryCollectionID), HistoryLog);
-                HistoryLog._self = createdApplication.Resource.SelfLink;
+                ResourceResponse<Document> createdDocument = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.HistoryCollectionID), HistoryLog);
+                HistoryLog._self = createdDocument.Resource.SelfLink;
                 return HistoryLog;
             }
             catch (Exception)
@@ -555,8 +555,8 @@ namespace Common.Service
                 // written as "10:00:00Z", and 10:00:00.120 as "10:00:00.12Z". DateTime.Parse in
                 // CheckRunStatusForkey reads both forms.
                 data.LastUpdatedTime = string.Format("{0:yyyy-MM-ddTHH:mm:ss.FFFZ}", DateTime.UtcNow);
-                ResourceResponse<Document> createdApplication = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.RunningQueueCollectionID), data);
-                data._self = createdApplication.Resource.SelfLink;
+                ResourceResponse<Document> createdDocument = await documentClient.CreateDocumentAsync(UriFactory.CreateDocumentCollectionUri(cosmosDBSettings.DatabaseId, cosmosDBSettings.RunningQueueCollectionID), data);
+                data._self = createdDocument.Resource.SelfLink;
                 return data;
             }
             catch (Exception)

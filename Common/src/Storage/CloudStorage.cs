@@ -49,10 +49,10 @@ namespace Common.Storage
             CloudBlobClient cloudBlobClient = storageAccount.CreateCloudBlobClient();
 
             //Blob containers names must be in lowercase. Container names are case-sensitive and must be treated as such.
-            var cloudTable = cloudBlobClient.GetContainerReference(containerName.ToLowerInvariant());
-            await cloudTable.CreateIfNotExistsAsync();
+            var container = cloudBlobClient.GetContainerReference(containerName.ToLowerInvariant());
+            await container.CreateIfNotExistsAsync();
 
-            return cloudTable;
+            return container;
         }
 
         public static void Upload(this CloudBlobContainer blobContainer, string filePath, string fileContent)
@@ -69,9 +69,9 @@ namespace Common.Storage
 
         public static CloudQueue GetCloudQueue(string queueName)
         {
-            var table = GetQueueReference(queueName);
-            table.CreateIfNotExistsAsync().GetAwaiter().GetResult();
-            return table;
+            var queue = GetQueueReference(queueName);
+            queue.CreateIfNotExistsAsync().GetAwaiter().GetResult();
+            return queue;
         }
         
         /// <summary>
@@ -80,8 +80,8 @@ namespace Common.Storage
         /// </summary>
         public async static Task DeleteBlob(string blobName)
         {
-            var blob = await GetCloudBlob(blobName);
-            await blob.DeleteAsync();
+            var container = await GetCloudBlob(blobName);
+            await container.DeleteAsync();
         }
 
         public static void DeleteQueue(string queueName)

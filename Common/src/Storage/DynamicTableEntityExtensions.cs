@@ -182,9 +182,8 @@ namespace Common.Storage
         /// </summary>
         public static async Task<GingerTable> Get(this GingerTable data, string tableName)
         {
-            var dataReturn = data;
             var entity = await data.GetSingle(tableName);
-            return entity == null ? null : GetNewObjectFromDynamicTable(dataReturn, entity) as GingerTable;
+            return entity == null ? null : GetNewObjectFromDynamicTable(data, entity) as GingerTable;
         }
 
         /// <summary>
@@ -195,26 +194,26 @@ namespace Common.Storage
         {
             var retVal = new List<object>();
 
-            TableContinuationToken tck = null;
+            TableContinuationToken token = null;
             // A resume token is built only when both keys are given.
             if (nextPartitionKey != null & nextRowKey != null)
             {
-                tck = new TableContinuationToken
+                token = new TableContinuationToken
                 {
                     NextPartitionKey = nextPartitionKey,
                     NextRowKey = nextRowKey
                 };
             }
             var res = await CloudStorage.GetCloudTable(tableName)
-                .ExecuteQuerySegmentedAsync(new TableQuery().Where(query).Take(top), tck);
-            foreach (var data1 in res)
+                .ExecuteQuerySegmentedAsync(new TableQuery().Where(query).Take(top), token);
+            foreach (var entity in res)
             {
-                 retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), data1));
+                 retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), entity));
             }
-            if (tck!=null)
+            if (token!=null)
             {
-                nextPartitionKey = tck.NextPartitionKey;
-                nextRowKey = tck.NextRowKey;
+                nextPartitionKey = token.NextPartitionKey;
+                nextRowKey = token.NextRowKey;
             }
             return retVal;
 
@@ -234,8 +233,8 @@ namespace Common.Storage
                     .ExecuteQuerySegmentedAsync(new TableQuery().Where(query), token);
                 token = res.ContinuationToken;
 
-                foreach (var data1 in res)
-                    retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), data1));
+                foreach (var entity in res)
+                    retVal.Add(GetNewObjectFromDynamicTable(data.GetType(), entity));
             } while (token != null);
             return retVal;
             
@@ -262,8 +261,7 @@ namespace Common.Storage
 
             // Returns null when no row matches the keys.
             var tableResult = await GetTable(tableName).ExecuteAsync(TableOperation.Retrieve(data.PartitionKey, data.RowKey));
-            var result = (DynamicTableEntity)tableResult.Result;
-            return result;
+            return (DynamicTableEntity)tableResult.Result;
         }
 
 

@@ -35,8 +35,8 @@ namespace Common.Storage
 
         public static async Task<bool> IsExists<T>(string tableName, string partitionKey, string rowKey) where T : GingerTable
         {
-            var obj = await GetInstance<T>(partitionKey, rowKey).GetSingle(tableName);
-            return ObjectExtentions.IsNotNull(obj);
+            var entity = await GetInstance<T>(partitionKey, rowKey).GetSingle(tableName);
+            return ObjectExtentions.IsNotNull(entity);
         }
 
         public static async Task<T> Get<T>(string tableName, string partitionKey, string rowKey) where T : GingerTable
@@ -66,15 +66,15 @@ namespace Common.Storage
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
             // Filters on the PartitionKey the subclass constructor sets; the value is placed into
             // the filter unescaped.
-            var QueryTableResults = await instanceObject.GetAllForQuery(tableName, $"PartitionKey eq '{instanceObject.PartitionKey}'");
-            return QueryTableResults.Cast<T>();
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, $"PartitionKey eq '{instanceObject.PartitionKey}'");
+            return queryTableResults.Cast<T>();
         }
 
         public static async Task<List<T>> GetAllFromPartition<T>(string tableName, string partitionKey) where T : GingerTable
         {
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
-            var QueryTableResults = await instanceObject.GetAllForQuery(tableName, TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey));
-            return QueryTableResults.Cast<T>().ToList();
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, TableQuery.GenerateFilterCondition("PartitionKey", QueryComparisons.Equal, partitionKey));
+            return queryTableResults.Cast<T>().ToList();
         }
 
         public static async Task DeleteAllForPartition(string tableName, string partitionKey)
@@ -110,22 +110,22 @@ namespace Common.Storage
         public static async Task<List<T>> GetAll<T>(string tableName, string query) where T : GingerTable
         {
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
-            var QueryTableResults = await instanceObject.GetAllForQuery(tableName, query);
-            return QueryTableResults.Cast<T>().ToList();
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, query);
+            return queryTableResults.Cast<T>().ToList();
         }
 
         public static async Task<IEnumerable<T>> GetAll<T>(string tableName, string nextPartitionKey, string nextRowKey, int top) where T : GingerTable
         {
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
-            var QueryTableResults = await instanceObject.GetAllForQuery(tableName, $"PartitionKey eq '{instanceObject.PartitionKey}'", nextPartitionKey, nextRowKey, top);
-            return QueryTableResults.Cast<T>();
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, $"PartitionKey eq '{instanceObject.PartitionKey}'", nextPartitionKey, nextRowKey, top);
+            return queryTableResults.Cast<T>();
         }
 
         public static async Task<IEnumerable<T>> GetAllForQuery<T>(string tableName, string query, string nextPartitionKey, string nextRowKey, int top) where T : GingerTable
         {
             T instanceObject = Activator.CreateInstance(typeof(T)) as T;
-            var QueryTableResults = await instanceObject.GetAllForQuery(tableName, query, nextPartitionKey, nextRowKey, top);
-            return QueryTableResults.Cast<T>();
+            var queryTableResults = await instanceObject.GetAllForQuery(tableName, query, nextPartitionKey, nextRowKey, top);
+            return queryTableResults.Cast<T>();
         }
 
         public static async Task<IEnumerable<T>> GetAllForQuery<T>(string tableName, string partitionKey, string query) where T : GingerTable

@@ -21,17 +21,17 @@ namespace Common.utils
         {
             var sendRequest = new SendEmailRequest();
             var destination = new Destination() { };
-            var content = new Content { Data = subject };
-            var content2 = new Content(body);
-            content2.Charset = "UTF-8";
+            var subjectContent = new Content { Data = subject };
+            var bodyContent = new Content(body);
+            bodyContent.Charset = "UTF-8";
 
             var sesBody = new Body();
             if (isBodyHtml)
-                sesBody.Html = content2;
+                sesBody.Html = bodyContent;
             else
-                sesBody.Text = content2;
+                sesBody.Text = bodyContent;
 
-            var message = new Message { Subject = content, Body = sesBody };
+            var message = new Message { Subject = subjectContent, Body = sesBody };
 
             sendRequest.Source = from;
             try
@@ -41,10 +41,10 @@ namespace Common.utils
                     destination.BccAddresses = bcc;
                 // A new client is built per message and disposed after it, so no connection is
                 // reused between sends.
-                using var mail = new AmazonSimpleEmailServiceClient(new BasicAWSCredentials(accessKey, secretKey), RegionEndpoint.USEast1);
+                using var client = new AmazonSimpleEmailServiceClient(new BasicAWSCredentials(accessKey, secretKey), RegionEndpoint.USEast1);
                 sendRequest.Message = message;
                 sendRequest.Destination = destination;
-                var sendEmailResult = await mail.SendEmailAsync(sendRequest);
+                await client.SendEmailAsync(sendRequest);
                 return true;
             }
             catch (Exception)

@@ -196,11 +196,11 @@ namespace Common.WindowServiceActions
             ServiceInfo serviceInfo = new ServiceInfo();
             // PtrToStringAuto reads Unicode here, matching CharSet.Auto on the import; a null
             // pointer gives null.
-            serviceInfo.binaryPathName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
-            serviceInfo.dependencies = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies);
-            serviceInfo.displayName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
-            serviceInfo.loadOrderGroup = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
-            serviceInfo.startName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
+            serviceInfo.binaryPathName = Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
+            serviceInfo.dependencies = Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies);
+            serviceInfo.displayName = Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
+            serviceInfo.loadOrderGroup = Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
+            serviceInfo.startName = Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
             serviceInfo.errorControl = queryServiceConfigStruct.errorControl;
             serviceInfo.serviceType = queryServiceConfigStruct.serviceType;
             serviceInfo.startType = queryServiceConfigStruct.startType;
@@ -253,11 +253,11 @@ namespace Common.WindowServiceActions
             queryServiceConfigStruct = (QueryServiceConfigStruct)Marshal.PtrToStructure(ptr,
             typeof(QueryServiceConfigStruct));
             ServiceInfo serviceInfo = new ServiceInfo();
-            serviceInfo.binaryPathName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
-            serviceInfo.dependencies = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies);
-            serviceInfo.displayName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
-            serviceInfo.loadOrderGroup = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
-            serviceInfo.startName = (string)Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
+            serviceInfo.binaryPathName = Marshal.PtrToStringAuto(queryServiceConfigStruct.binaryPathName);
+            serviceInfo.dependencies = Marshal.PtrToStringAuto(queryServiceConfigStruct.dependencies);
+            serviceInfo.displayName = Marshal.PtrToStringAuto(queryServiceConfigStruct.displayName);
+            serviceInfo.loadOrderGroup = Marshal.PtrToStringAuto(queryServiceConfigStruct.loadOrderGroup);
+            serviceInfo.startName = Marshal.PtrToStringAuto(queryServiceConfigStruct.startName);
             serviceInfo.errorControl = queryServiceConfigStruct.errorControl;
             serviceInfo.serviceType = queryServiceConfigStruct.serviceType;
             serviceInfo.startType = queryServiceConfigStruct.startType;
@@ -292,7 +292,7 @@ namespace Common.WindowServiceActions
 
         public static List<string> GetServicesWithThisUserAccount(string serverName, string userPrincipalName)
         {
-            List<string> serviceName = new List<string>();
+            List<string> serviceNames = new List<string>();
             ServiceController[] services = ServiceController.GetServices(serverName);
             foreach (ServiceController service in services)
             {
@@ -300,10 +300,10 @@ namespace Common.WindowServiceActions
                 var serviceInfo = GetServiceInfo(serverName, servName);
                 if (string.Compare(serviceInfo.startName, userPrincipalName, true) == 0)
                 {
-                    serviceName.Add(service.DisplayName);
+                    serviceNames.Add(service.DisplayName);
                 }
             }
-            return serviceName;
+            return serviceNames;
         }
 
         /// <summary>
